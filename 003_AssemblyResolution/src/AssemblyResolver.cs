@@ -1,0 +1,42 @@
+namespace AssemblyResolution
+{
+    using System;
+    using System.Collections;
+    using System.Runtime.CompilerServices;
+
+    internal partial class AssemblyResolver
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void RegisterAssemblyResolver()
+        {
+            // Subscribing twice would run the handler twice for each failed load, so the handler
+            // is added only once.
+            if (!isRegistered)
+            {
+                isRegistered = true;
+                AppDomain domain = AppDomain.CurrentDomain;
+                domain.AssemblyResolve += new ResolveEventHandler(OnAssemblyResolve);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetShortAssemblyName(string assemblyName)
+        {
+            string shortName = assemblyName.Trim();
+            int commaIndex = shortName.IndexOf(',');
+            if (commaIndex >= 0)
+            {
+                shortName = shortName.Substring(0, commaIndex);
+            }
+            return shortName;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AssemblyResolver()
+        {
+        }
+
+        private static Hashtable loadedAssemblies = new Hashtable();
+        private static bool isRegistered = false;
+    }
+}

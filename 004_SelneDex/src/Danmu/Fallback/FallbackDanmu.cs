@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using SelneDex;
+using SelneDex.Public;
+using log4net;
+using Newtonsoft.Json.Linq;
+
+namespace Danmu.Fallback
+{
+	/// <summary>
+	/// Room source that only stores state. Apart from Start, its methods and the logger throw
+	/// NotImplementedException.
+	/// </summary>
+	internal class FallbackDanmu : IDanMu
+	{
+		public FallbackDanmu()
+		{
+		}
+
+		public bool forbidden_way2
+		{
+			get
+			{
+				return this.forbidden;
+			}
+			set
+			{
+				this.forbidden = value;
+			}
+		}
+
+		public bool InProcess
+		{
+			get
+			{
+				return this.inProcess;
+			}
+			set
+			{
+				this.inProcess = value;
+			}
+		}
+
+		public string RoomID
+		{
+			get
+			{
+				return this.roomId;
+			}
+			set
+			{
+				this.roomId = value;
+			}
+		}
+
+		public int RoomPeopleCount
+		{
+			get
+			{
+				return this.roomPeopleCount;
+			}
+			set
+			{
+				this.roomPeopleCount = value;
+			}
+		}
+
+		public List<DanmuInfo> DanmuList
+		{
+			get
+			{
+				return this.danmuList;
+			}
+			set
+			{
+				this.danmuList = value;
+			}
+		}
+
+		/// <summary>
+		/// Reading or setting logger always throws.
+		/// </summary>
+		public ILog logger
+		{
+			get
+			{
+				throw new NotImplementedException();
+			}
+			set
+			{
+				throw new NotImplementedException();
+			}
+		}
+
+		public event MyDelegate AddDMLOG;
+
+		public event RPCC RPCHasChanged;
+
+		public event MyDeExceptionlegate Add_Exception_Log;
+
+		public void AddNewLog(string content, string userId = "system", string userName = "系统消息", string userLevel = "未记录", int fansLevel = 0, int giftCount = 0, int giftValue = 0, string extra = "null")
+		{
+			throw new NotImplementedException();
+		}
+
+		public int GetRoomFans()
+		{
+			throw new NotImplementedException();
+		}
+
+		public JObject GetRoomInfo()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// Connects to a fixed address and port 443, but tcpClient is never assigned in this class,
+		/// so the call fails.
+		/// </summary>
+		public void Start(string code)
+		{
+			this.tcpClient.Connect("203.0.113.20", 443);
+		}
+
+		public void Stop()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void AddNewExceptionLog(Exception e)
+		{
+			throw new NotImplementedException();
+		}
+
+		private bool forbidden;
+
+		private bool inProcess;
+
+		private string roomId;
+
+		private int roomPeopleCount;
+
+		private List<DanmuInfo> danmuList;
+
+		private TcpClient tcpClient;
+
+		private NetworkStream stream;
+	}
+}

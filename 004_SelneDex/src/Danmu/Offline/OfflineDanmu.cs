@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading;
+using System.Timers;
+using SelneDex;
+using SelneDex.Public;
+using log4net;
+using Newtonsoft.Json.Linq;
+using Timer = System.Timers.Timer;
+
+namespace Danmu.Offline
+{
+	/// <summary>
+	/// Room source whose state properties only store values. The logger, logging, room queries and
+	/// Stop throw NotImplementedException.
+	/// </summary>
+	internal class OfflineDanmu : IDanMu
+	{
+		/// <summary>
+		/// The fixed host and port are used by Start.
+		/// </summary>
+		public OfflineDanmu()
+		{
+			this.host = "203.0.113.10";
+			this.port = 9098;
+		}
+
+		public bool forbidden_way2
+		{
+			get
+			{
+				return this.forbidden;
+			}
+			set
+			{
+				this.forbidden = value;
+			}
+		}
+
+		public bool InProcess
+		{
+			get
+			{
+				return this.inProcess;
+			}
+			set
+			{
+				this.inProcess = value;
+			}
+		}
+
+		public string RoomID
+		{
+			get
+			{
+				return this.roomId;
+			}
+			set
+			{
+				this.roomId = value;
+			}
+		}
+
+		public int RoomPeopleCount
+		{
+			get
+			{
+				return this.roomPeopleCount;
+			}
+			set
+			{
+				this.roomPeopleCount = value;
+			}
+		}
+
+		public List<DanmuInfo> DanmuList
+		{
+			get
+			{
+				return this.danmuList;
+			}
+			set
+			{
+				this.danmuList = value;
+			}
+		}
+
+		/// <summary>
+		/// Both get and set throw, so any caller that touches logger fails.
+		/// </summary>
+		public ILog logger
+		{
+			get
+			{
+				throw new NotImplementedException();
+			}
+			set
+			{
+				throw new NotImplementedException();
+			}
+		}
+
+		public event MyDelegate AddDMLOG;
+
+		public event RPCC RPCHasChanged;
+
+		public event MyDeExceptionlegate Add_Exception_Log;
+
+		public void AddNewLog(string content, string userId = "system", string userName = "系统消息", string userLevel = "未记录", int fansLevel = 0, int giftCount = 0, int giftValue = 0, string extra = "null")
+		{
+			throw new NotImplementedException();
+		}
+
+		public int GetRoomFans()
+		{
+			throw new NotImplementedException();
+		}
+
+		public JObject GetRoomInfo()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// tcpClient is never assigned in this class, so this call fails before it reaches the
+		/// throw below. If it did connect, the exception would still always follow.
+		/// </summary>
+		public void Start(string code)
+		{
+			this.tcpClient.Connect(this.host, this.port);
+			throw new NotImplementedException();
+		}
+
+		public void Stop()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void AddNewExceptionLog(Exception e)
+		{
+			throw new NotImplementedException();
+		}
+
+		private string host;
+
+		private int port;
+
+		private bool forbidden;
+
+		private bool inProcess;
+
+		private string roomId;
+
+		private int roomPeopleCount;
+
+		private List<DanmuInfo> danmuList;
+
+		private TcpClient tcpClient;
+
+		private NetworkStream stream;
+	}
+}

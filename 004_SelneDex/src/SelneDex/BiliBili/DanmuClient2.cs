@@ -1,0 +1,969 @@
+using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Netios;
+using SelneDex.Public;
+using Danmu.Client;
+using DanmuClient;
+using App.Streaming;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Timers;
+using Timer = System.Timers.Timer;
+
+namespace SelneDex.BiliBili {
+    public class DanmuClient2 : IDanMu {
+        private string roomId;
+
+        private int roomPeopleCount;
+
+        private int maxListSize;
+
+        private List<DanmuInfo> danmuList;
+
+        private string lastPollJson;
+
+        private bool inProcess;
+
+        private Thread pollThread;
+
+        private MyDelegate addDmLogHandler;
+
+        private RoomPeopleChangedHandler peopleChangedHandler;
+
+        private MyDeExceptionlegate exceptionLogHandler;
+
+        private bool forbiddenWay2;
+
+        private ILog externalLogger;
+
+        private readonly ILog dmLog;
+
+        private IPEndPoint shortRoomEndPoint;
+
+        private IPEndPoint longRoomEndPoint;
+
+        private bool pollingActive;
+
+        private static ClientBase client;
+
+        public bool isConnected;
+
+        private IPEndPoint defaultEndPoint1;
+
+        private IPEndPoint defaultEndPoint2;
+
+        private byte[] heartbeatPacket;
+
+        private byte[] packetHeaderA;
+
+        private byte[] joinHeader46;
+
+        private byte[] joinHeader47;
+
+        private byte[] joinHeader53;
+
+        private byte[] joinHeader54;
+
+        private byte[] joinHeader48;
+
+        private byte[] joinHeader49;
+
+        private Timer checkTimer;
+
+        private bool initialized;
+
+        private byte[] receiveBuffer;
+
+        public string RoomID {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return roomId;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                roomId = value;
+            }
+        }
+
+        public int RoomPeopleCount {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return roomPeopleCount;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                roomPeopleCount = value;
+            }
+        }
+
+        public List<DanmuInfo> DanmuList {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return danmuList;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                danmuList = value;
+            }
+        }
+
+        public bool InProcess {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return inProcess;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                inProcess = value;
+            }
+        }
+
+        public event MyDelegate AddDMLOG {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            add {
+                MyDelegate myDelegate = addDmLogHandler;
+                MyDelegate myDelegate2;
+                // Retries until no other thread replaced the handler between the read and the
+                // swap, so concurrent subscribe and unsubscribe calls are not lost.
+                do {
+                    myDelegate2 = myDelegate;
+                    MyDelegate value2 = (MyDelegate)(object)
+                        Delegate.Combine(myDelegate2, value);
+                    myDelegate = Interlocked.CompareExchange(ref addDmLogHandler, value2, myDelegate2);
+                }
+                while (myDelegate != myDelegate2);
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            remove {
+                MyDelegate myDelegate = addDmLogHandler;
+                MyDelegate myDelegate2;
+                do {
+                    myDelegate2 = myDelegate;
+                    MyDelegate value2 = (MyDelegate)(object)
+                        Delegate.Remove(myDelegate2, value);
+                    myDelegate = Interlocked.CompareExchange(ref addDmLogHandler, value2, myDelegate2);
+                }
+                while (myDelegate != myDelegate2);
+            }
+        }
+
+        public event RoomPeopleChangedHandler RPCHasChanged {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            add {
+                RoomPeopleChangedHandler rPCC = peopleChangedHandler;
+                RoomPeopleChangedHandler rPCC2;
+                do {
+                    rPCC2 = rPCC;
+                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)(object)
+                        Delegate.Combine(rPCC2, value);
+                    rPCC = Interlocked.CompareExchange(ref peopleChangedHandler, value2, rPCC2);
+                }
+                while (rPCC != rPCC2);
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            remove {
+                RoomPeopleChangedHandler rPCC = peopleChangedHandler;
+                RoomPeopleChangedHandler rPCC2;
+                do {
+                    rPCC2 = rPCC;
+                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)(object)
+                        Delegate.Remove(rPCC2, value);
+                    rPCC = Interlocked.CompareExchange(ref peopleChangedHandler, value2, rPCC2);
+                }
+                while (rPCC != rPCC2);
+            }
+        }
+
+        public event MyDeExceptionlegate Add_Exception_Log {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            add {
+                MyDeExceptionlegate myDeExceptionlegate = exceptionLogHandler;
+                MyDeExceptionlegate myDeExceptionlegate2;
+                do {
+                    myDeExceptionlegate2 = myDeExceptionlegate;
+                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)(object)
+                        Delegate.Combine(myDeExceptionlegate2, value);
+                    myDeExceptionlegate = Interlocked.CompareExchange(ref exceptionLogHandler, value2, myDeExceptionlegate2);
+                }
+                while (myDeExceptionlegate != myDeExceptionlegate2);
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            remove {
+                MyDeExceptionlegate myDeExceptionlegate = exceptionLogHandler;
+                MyDeExceptionlegate myDeExceptionlegate2;
+                do {
+                    myDeExceptionlegate2 = myDeExceptionlegate;
+                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)(object)
+                        Delegate.Remove(myDeExceptionlegate2, value);
+                    myDeExceptionlegate = Interlocked.CompareExchange(ref exceptionLogHandler, value2, myDeExceptionlegate2);
+                }
+                while (myDeExceptionlegate != myDeExceptionlegate2);
+            }
+        }
+
+        public bool forbidden_way2 {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return forbiddenWay2;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                forbiddenWay2 = value;
+            }
+        }
+
+        public ILog logger {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get {
+                return externalLogger;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set {
+                externalLogger = value;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public DanmuClient2() {
+            maxListSize = 30000;
+            lastPollJson = "";
+            dmLog = LogManager.GetLogger("dmlog");
+            defaultEndPoint1 = new IPEndPoint(IPAddress.Parse("113.113.80.14"), 788);
+            defaultEndPoint2 = new IPEndPoint(IPAddress.Parse("58.220.29.83"), 788);
+            heartbeatPacket = new byte[16]
+            {
+            0,
+            0,
+            0,
+            16,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            2,
+            0,
+            0,
+            0,
+            1
+            };
+            packetHeaderA = new byte[16]
+            {
+            0,
+            0,
+            0,
+            0,
+            0,
+            0,
+            1,
+            0,
+            0,
+            0,
+            1,
+            2,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader46 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            46,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader47 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            47,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader53 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            53,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader54 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            54,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader48 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            48,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            joinHeader49 = new byte[16]
+            {
+            0,
+            0,
+            0,
+            49,
+            0,
+            16,
+            0,
+            1,
+            0,
+            0,
+            0,
+            7,
+            0,
+            0,
+            0,
+            1
+            };
+            checkTimer = new Timer(2000.0);
+            receiveBuffer = new byte[2048];
+            DanmuList = new List<DanmuInfo>();
+            // This replaces the 30000 set above, so the cap in effect is 300.
+            maxListSize = 300;
+            checkTimer.Elapsed += new ElapsedEventHandler(OnCheckTimerElapsed);
+            // client is static, so each instance adds its own handlers to the one shared
+            // connection and receives every event from it.
+            client.Connected += new ClientBase.ConnectedHandler(OnConnected);
+            client.Error += new ClientBase.ErrorHandler(OnError);
+            client.DataReceived += new ClientBase.DataHandler(OnDataReceived);
+            client.Disconnected += new ClientBase.DisconnectedHandler(OnDisconnected);
+            client.Closed += new ClientBase.ClosedHandler(OnClosed);
+            client.ExceptionRaised += new ClientBase.ExceptionHandler(OnException);
+            // Both fields come from the same host lookups, so when DNS answers they hold the same
+            // address. The passed default is returned only when no lookup yields an address or a
+            // lookup throws.
+            shortRoomEndPoint = ResolveEndPoint(defaultEndPoint1);
+            longRoomEndPoint = ResolveEndPoint(defaultEndPoint2);
+            // -1 means no count yet; OnCheckTimerElapsed reconnects while it is still -1.
+            RoomPeopleCount = -1;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ReconnectClient() {
+            if (client != null) {
+                client.Reconnect();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start(string RoomName) {
+            // Trimmed because the length decides both the endpoint and the join header.
+            RoomID = RoomName.Trim();
+            ConnectToServer();
+            InProcess = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Stop() {
+            // Cleared before the abort so PollLoop's own loop condition also ends it.
+            InProcess = false;
+            if (pollThread != null) {
+                pollThread.Abort();
+            }
+            clientStop();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public JObject GetRoomInfo() {
+            string value = "";
+            try {
+                value = new NetHTTP().pub_doGET("http://live.bilibili.com/live/getInfo?roomid=" + RoomID, Encoding.Default);
+                // Returns null on an empty response or any failure and never throws.
+                if (string.IsNullOrEmpty(value)) {
+                    return null;
+                }
+                return (JObject)JsonConvert.DeserializeObject(value);
+            } catch (Exception) {
+                return null;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetRoomFans() {
+            // -1 means not running. 0 comes back when the request or parsing fails or FANS_COUNT
+            // is not a number.
+            if (!InProcess) {
+                return -1;
+            }
+            JObject roomInfo = GetRoomInfo();
+            int result = 0;
+            try {
+                if (roomInfo != null) {
+                    // data is re-parsed from its string form before FANS_COUNT is read.
+                    int.TryParse(((JObject)JsonConvert.DeserializeObject(roomInfo["data"].ToString()))["FANS_COUNT"].ToString(), out result);
+                }
+            } catch (Exception) {
+            }
+            return result;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void PollLoop() {
+            while (InProcess) {
+                // Polling yields no viewer count, so the count stays at -1 while this loop runs.
+                RoomPeopleCount = -1;
+                lastPollJson = FetchMessages();
+                DanmuInfo[] array = parse(lastPollJson);
+                if (array != null) {
+                    // At exactly maxListSize the list is emptied rather than trimmed. The
+                    // duplicate check below then forgets everything seen, so the next poll can log
+                    // again any message still inside parse's 10-second window.
+                    if (DanmuList.Count == maxListSize) {
+                        DanmuList.Clear();
+                    }
+                    DanmuInfo[] array2 = array;
+                    foreach (DanmuInfo item in array2) {
+                        if (DanmuList.Find((DanmuInfo s) => s.datetime == item.datetime && s.logtext == item.logtext) == null) {
+                            DanmuList.Add(item);
+                            addDmLogHandler(item);
+                        }
+                    }
+                }
+                // One request per second for the room.
+                Thread.Sleep(1000);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddNewLog(string logtext, string uid = "system", string nickname = "系统消息", string datetime = "未记录", int admin = 0, int member = 0, int vip = 0, string bilibiliuid = "null") {
+            DanmuInfo item = new DanmuInfo {
+                logtext = logtext,
+                MessageType = uid,
+                bilibiliuid = (string.IsNullOrEmpty(bilibiliuid) ? "null" : bilibiliuid),
+                nickname = nickname,
+                datetime = datetime,
+                admin = admin,
+                member = member,
+                VipLevel = vip,
+                roomid = RoomID
+            };
+            AddNewLog(item);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddNewLog(DanmuInfo di) {
+            // Both null and the placeholder default from the other overload are replaced with the
+            // local time.
+            if (di.datetime == null || di.datetime == "未记录") {
+                di.datetime = DateTime.Now.ToString();
+            }
+            DanmuList.Add(di);
+            // Invoked without a null check, so an AddDMLOG subscriber must be attached before
+            // Start, which logs through here.
+            addDmLogHandler(di);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddNewExceptionLog(Exception ex) {
+            // Needs an Add_Exception_Log subscriber as well. OnException wraps this call, so a
+            // missing subscriber is ignored on that path.
+            exceptionLogHandler(ex);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string FetchMessages() {
+            string result = "";
+            try {
+                result = new NetHTTP().pub_doPOST("http://live.bilibili.com/ajax/msg", "roomid=" + RoomID, Encoding.Default);
+            } catch (Exception) {
+            }
+            return result;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public DanmuInfo[] parse(string psjson) {
+            List<DanmuInfo> list = new List<DanmuInfo>();
+            try {
+                JObject val = (JObject)JsonConvert.DeserializeObject(((JObject)JsonConvert.DeserializeObject(psjson))["data"].ToString());
+                foreach (JToken current in (IEnumerable<JToken>)val["room"]) {
+                    JObject val2 = (JObject)current;
+                    DanmuInfo di = new DanmuInfo {
+                        logtext = "弹幕：" + val2[(object)"text"].ToString(),
+                        MessageType = "danmu",
+                        bilibiliuid = val2[(object)"uid"].ToString(),
+                        nickname = "昵称：" + val2[(object)"nickname"].ToString(),
+                        datetime = val2[(object)"timeline"].ToString(),
+                        admin = int.Parse(val2[(object)"isadmin"].ToString()),
+                        VipLevel = int.Parse(val2[(object)"vip"].ToString()),
+                        roomid = RoomID
+                    };
+                    // Only messages stamped within the last 10 seconds are kept. Because PollLoop
+                    // fetches once a second, the same message comes back in several polls, and the
+                    // datetime-and-text check there keeps it from being logged twice. A timeline
+                    // that Convert.ToDateTime cannot read throws, and the items gathered before it
+                    // are still returned.
+                    if ((DateTime.Now - Convert.ToDateTime(di.datetime)).TotalSeconds < 10.0) {
+                        list.Add(di);
+                    }
+                }
+            } catch (Exception) {
+            }
+            return list.ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void StartFallbackEngine() {
+            // Any running poll thread is aborted first, so at most one PollLoop runs per instance.
+            if (pollThread != null) {
+                pollThread.Abort();
+            }
+            if (forbidden_way2) {
+                AddNewLog("2号引擎被禁止，您可以在设置中打开！");
+                return;
+            }
+            pollThread = new Thread(PollLoop);
+            pollThread.Start();
+            AddNewLog("2号弹幕引擎继续为您接收纯弹幕（不含礼物信息）");
+            pollingActive = true;
+            // Reports the current count right away; once PollLoop runs it holds -1.
+            peopleChangedHandler(RoomPeopleCount);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void StopFallbackEngine() {
+            // Acts only when StartFallbackEngine got as far as starting a thread.
+            if (pollingActive) {
+                if (pollThread != null) {
+                    pollThread.Abort();
+                }
+                pollingActive = false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnDisconnected() {
+            isConnected = false;
+            PeriodicStreamWriter.GetInstance().StopSending();
+            AddNewLog("连接已断开");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnDataReceived(byte[] e) {
+            if (!initialized) {
+                actInit();
+            }
+            // Every packet is parsed on its own new thread, so entries from packets that arrive
+            // close together may be logged out of order.
+            Thread thread = new Thread(exqJson);
+            thread.Start(e);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnError(ErrorMsg e) {
+            isConnected = false;
+            PeriodicStreamWriter.GetInstance().StopSending();
+            if (e == ErrorMsg.ClientDrop) {
+                AddNewLog("连线中断...");
+            } else {
+                AddNewLog("连线异常断开");
+            }
+            // Polling takes over only after an error; OnDisconnected never starts it.
+            if (!forbidden_way2) {
+                StartFallbackEngine();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnConnected() {
+            // Cleared so that the first packet on the new connection makes actInit send the
+            // heartbeat again.
+            initialized = false;
+            ResolveRealRoomId();
+            AddNewLog("已经连接服务器，正在连接房间...");
+            // IamHere always returns true, so the block below runs once the join packet is sent.
+            if (IamHere(RoomID)) {
+                // Gives the server one 2000 ms interval to deliver a viewer count.
+                checkTimer.Start();
+                isConnected = true;
+                if (!forbidden_way2 && pollingActive) {
+                    AddNewLog("2号引擎置为待命...");
+                    StopFallbackEngine();
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnException(Exception e) {
+            try {
+                exceptionLogHandler(e);
+            } catch (Exception) {
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnClosed() {
+            AddNewLog("正在重新连接...");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ConnectToServer() {
+            // A no-op while connected; Start then only updates RoomID and InProcess.
+            if (isConnected) {
+                return;
+            }
+            AddNewLog("正在连接到服务器并载入验证房间：" + RoomID);
+            // Exactly four characters selects the short-room endpoint, and every other length uses
+            // the other one. IamHere splits on the same length to pick its header.
+            switch (RoomID.Length) {
+                case 4:
+                    client.Connect(shortRoomEndPoint.Address, shortRoomEndPoint.Port, true, PeriodicStreamWriter.GetInstance(), 25000);
+                    break;
+                default:
+                    client.Connect(longRoomEndPoint.Address, longRoomEndPoint.Port, true, PeriodicStreamWriter.GetInstance(), 25000);
+                    break;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ResolveRealRoomId() {
+            // Makes a blocking HTTP request on the connect callback, before the join packet goes
+            // out.
+            string text = GetRealRoomId(RoomID);
+            if (text != RoomID) {
+                RoomID = text;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private IPEndPoint ResolveEndPoint(IPEndPoint e, int o = 788) {
+            try {
+                IPHostEntry hostEntry = Dns.GetHostEntry("livecmt-2.bilibili.com");
+                IPHostEntry hostEntry2 = Dns.GetHostEntry("livecmt-1.bilibili.com");
+                if (hostEntry.AddressList.Length != 0) {
+                    return new IPEndPoint(hostEntry.AddressList[0], o);
+                }
+                if (client.GetTimeout() > 10) {
+                    return new IPEndPoint(hostEntry2.AddressList[0], o);
+                }
+                if (hostEntry2.AddressList.Length != 0) {
+                    return new IPEndPoint(hostEntry2.AddressList[0], o);
+                }
+                return e;
+            } catch (Exception) {
+                return e;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnCheckTimerElapsed(object e, ElapsedEventArgs o) {
+            // A count still at -1 after the interval is taken as a failed join.
+            if (RoomPeopleCount == -1) {
+                client.Reconnect();
+            }
+            // Stopped after the first tick, so the check runs once per connection.
+            checkTimer.Stop();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void clientStop() {
+            PeriodicStreamWriter.GetInstance().StopSending();
+            checkTimer.Stop();
+            isConnected = false;
+            client.Disconnect(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IamHere(string roomid) {
+            ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
+            string empty = string.Empty;
+            Random random = new Random();
+            for (int i = 0; i < 15; i++) {
+                int num = random.Next();
+                char c = (char)(48 + (num % 10));
+                empty += c.ToString();
+            }
+            List<byte> list = joinHeader54.ToList();
+            // The header and the uid form depend on the room id length. Ids outside 4 to 7
+            // characters keep the 15 random digits built above.
+            switch (roomid.Length) {
+                case 4:
+                    list = joinHeader53.ToList();
+                    // Yields a 15-digit number from 100000000000000 up to, but not including,
+                    // 300000000000000.
+                    empty = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
+                    break;
+                case 5:
+                    list = joinHeader54.ToList();
+                    empty = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
+                    break;
+                case 6:
+                    list = joinHeader48.ToList();
+                    // Next's upper bound is exclusive, so this yields 17000000 to 17999998.
+                    empty = random.Next(17000000, 17999999).ToString();
+                    break;
+                case 7:
+                    list = joinHeader49.ToList();
+                    empty = random.Next(17000000, 17999999).ToString();
+                    break;
+                default:
+                    list = joinHeader54.ToList();
+                    break;
+            }
+            // roomid goes in unquoted, so it must be all digits for the payload to be valid JSON.
+            string s = "{\"roomid\":" + roomid + ",\"uid\":" + empty + "}";
+            list.AddRange(aSCIIEncoding.GetBytes(s));
+            byte[] packet = list.ToArray();
+            client.Send(packet, 0, packet.Length);
+            AddNewLog("连接房间成功...");
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void actInit() {
+            try {
+                // One heartbeat goes out at once; the writer then repeats the same packet with the
+                // period 50000 passed below.
+                client.Send(heartbeatPacket, 0, heartbeatPacket.Length);
+                initialized = true;
+                PeriodicStreamWriter.GetInstance().SetPacket(heartbeatPacket, 0, heartbeatPacket.Length).StartSending(50000);
+            } catch (Exception) {
+                // Both flags reset so the next received packet tries again.
+                isConnected = false;
+                initialized = false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string GetRealRoomId(string roomID) {
+            string text = new NetHTTP().pub_doGET("http://live.bilibili.com/" + roomID, Encoding.Default);
+            // Only the page's head section is searched; a page without one leaves the given id
+            // unchanged.
+            Regex regex = new Regex("<head(|/)(.|\\n)*?head>");
+            if (regex.IsMatch(text)) {
+                text = regex.Match(text).Value;
+                try {
+                    text = Regex.Match(text, "ROOMID = (\\d{4,7})").Groups[1].Value;
+                    AddNewLog("获取到真实房间ID：" + text);
+                } catch (Exception ex) {
+                    dmLog.Info("匹配真实房间ID出错", ex);
+                }
+            } else {
+                text = roomID;
+            }
+            return text;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void UpdatePeopleCount(byte[] data) {
+            try {
+                // Only a packet whose fourth byte is 0x14 (BitConverter prints it as "14") updates
+                // the count. The four bytes from offset 16 are read as one hex number: 00-00-01-2C
+                // gives "0000012C", which is 300.
+                string s = BitConverter.ToString(data, 3, 1);
+                string value = BitConverter.ToString(data, 16, 4);
+                value = value.Replace("-", "");
+                if (s == "14") {
+                    // Convert.ToInt16 holds at most 16 bits, so a value above 0xFFFF throws and
+                    // the catch sets the count to -1. A packet shorter than 20 bytes also ends up
+                    // at -1.
+                    RoomPeopleCount = Convert.ToInt16(value, 16);
+                }
+            } catch (Exception) {
+                RoomPeopleCount = -1;
+            } finally {
+                // Runs for every packet, count packet or not, so subscribers hear the current
+                // value or -1 on each receive.
+                peopleChangedHandler(RoomPeopleCount);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void exqJson(object ex_data) {
+            byte[] array = (byte[])ex_data;
+            UpdatePeopleCount(array);
+            string input = ExtractJson(array);
+            try {
+                // Each "}{" becomes "}}{{", and the split on "}{" then cuts between them, so every
+                // piece keeps both braces: {"a":1}{"b":2} becomes {"a":1}}{{"b":2} and splits into
+                // {"a":1} and {"b":2}.
+                Regex regex = new Regex("\\}\\{");
+                input = regex.Replace(input, "}}{{");
+                if (regex.Split(input).Length > 1) {
+                    string[] array2 = regex.Split(input);
+                    foreach (string text in array2) {
+                        if (text != null || text.Length > 6) {
+                            ParseMessage(text);
+                        }
+                    }
+                } else if (input != null || input.Length > 6) {
+                    ParseMessage(input);
+                }
+            } catch (Exception) {
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ParseMessage(string text) {
+            try {
+                // Dispatch depends on the object's first key: only text beginning {"info" or
+                // {"cmd" is handled. Text shorter than seven characters throws in Substring and is
+                // dropped by the catch.
+                if (text.Substring(1, 6) == "\"info\"") {
+                    JObject val = (JObject)JsonConvert.DeserializeObject(text);
+                    string text2 = val[(object)"info"][(object)1].ToString();
+                    string text3 = val[(object)"info"][(object)2][(object)0].ToString();
+                    string text4 = val[(object)"info"][(object)2][(object)1].ToString();
+                    // info[2] holds uid, nickname and admin flag in that order; a flag of 1
+                    // prefixes the nickname with a marker.
+                    int num = int.Parse(val[(object)"info"][(object)2][(object)2].ToString());
+                    if (num == 1) {
+                        text4 = "[管]" + text4;
+                    }
+                    AddNewLog(new DanmuInfo {
+                        logtext = text2,
+                        MessageType = "danmu",
+                        nickname = text4,
+                        admin = num,
+                        bilibiliuid = text3,
+                        roomid = RoomID
+                    });
+                }
+                if (text.Substring(1, 5) == "\"cmd\"") {
+                    JObject val2 = (JObject)JsonConvert.DeserializeObject(text);
+                    JObject val3 = (JObject)JsonConvert.DeserializeObject(val2["data"].ToString());
+                    string text5 = string.Empty;
+                    string bilibiliuid = string.Empty;
+                    string text6 = string.Empty;
+                    int num2 = 0;
+                    // Commands other than the two below are ignored. Gift and welcome entries
+                    // carry an empty uid because bilibiliuid is never assigned here.
+                    switch (val2[(object)"cmd"].ToString()) {
+                        case "SEND_GIFT":
+                            text6 = val3[(object)"uname"].ToString();
+                            text5 = "收到 " + text6 + " 赠送了" + val3[(object)"num"].ToString() + "个" + val3[(object)"giftName"].ToString() + "，谢谢！";
+                            AddNewLog(new DanmuInfo {
+                                logtext = text5,
+                                MessageType = "gift",
+                                nickname = "道具娘",
+                                admin = 0,
+                                bilibiliuid = bilibiliuid,
+                                roomid = RoomID
+                            });
+                            break;
+                        case "WELCOME":
+                            text6 = val3[(object)"uname"].ToString();
+                            num2 = int.Parse(val3[(object)"isadmin"].ToString());
+                            AddNewLog(new DanmuInfo {
+                                logtext = "欢迎老爷：" + text6 + "进入直播间！",
+                                MessageType = "wellcom",
+                                nickname = text6,
+                                admin = num2,
+                                member = 1,
+                                bilibiliuid = bilibiliuid,
+                                roomid = RoomID
+                            });
+                            break;
+                    }
+                }
+            } catch (Exception) {
+            }
+        }
+
+        /// <summary>
+        /// One client per process, created before any instance.
+        /// </summary>
+        static DanmuClient2() {
+            client = new TcpDanmuClient();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string ExtractJson(byte[] data) {
+            UTF8Encoding uTF8Encoding = new UTF8Encoding();
+            string text = "";
+            List<byte> list = new List<byte>();
+            byte[] array = data;
+            foreach (byte b in array) {
+                // UTF-8 text has no zero bytes except NUL, so dropping zeros removes header
+                // padding without splitting multibyte characters. Nonzero header bytes are left
+                // for the regexes below.
+                if (b != 0) {
+                    list.Add(b);
+                }
+            }
+            text = uTF8Encoding.GetString(list.ToArray());
+            // Removes whatever precedes the first '{'.
+            Regex regex = new Regex("^([^\\{\\}]*)\\{");
+            text = regex.Replace(text, "{");
+            // Removes what follows each '}' up to the next brace, including bytes after the last
+            // object.
+            Regex regex2 = new Regex("\\}([^\\{\\}]*)");
+            text = regex2.Replace(text, "}");
+            Regex regex3 = new Regex("\\}([^\\{\\}]*)\\{");
+            return regex3.Replace(text, "}{");
+        }
+    }
+}

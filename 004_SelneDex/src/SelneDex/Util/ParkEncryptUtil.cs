@@ -1,0 +1,42 @@
+using System.Linq;
+using System.Text;
+using System.Runtime.CompilerServices;
+
+namespace SelneDex.Util
+{
+    public class ParkEncryptUtil
+    {
+        static char[] digitTable;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static ParkEncryptUtil()
+        {
+            digitTable = new[] { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K' };
+        }
+
+        /// <summary>
+        /// 加密
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string encrypt(string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            StringBuilder stringBuilder = new StringBuilder();
+            var array = bytes;
+            for (int i = 0; i < array.Length; i++)
+            {
+                byte num = array[i];
+                byte num2 = num;
+                // Each UTF-8 byte becomes three letters for its hundreds, tens and units digits,
+                // with A for 0 through J for 9. Byte 65 gives "AGF", so the output is always three
+                // times the byte count.
+                char value = digitTable[(int)((byte)((int)num2 / 100 % 10))];
+                stringBuilder.Append(value);
+                value = digitTable[(int)((byte)((int)num2 / 10 % 10))];
+                stringBuilder.Append(value);
+                value = digitTable[(int)((byte)((int)num2 % 10))];
+                stringBuilder.Append(value);
+            }
+            return stringBuilder.ToString();
+        }
+    }
+}
