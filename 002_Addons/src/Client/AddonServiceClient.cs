@@ -80,7 +80,7 @@ namespace Addons.Client
         /// <summary>
         /// 运行本弹幕姬具有UpAssistant功能的所有插件
         /// </summary>
-        public void start()
+        public void StartService()
         {
             if (connected)
             {
@@ -126,7 +126,7 @@ namespace Addons.Client
             if (connected)
                 upAddon.stop();
         }
-        public void stop(string name)
+        public void StopAddon(string name)
         {
             if (connected)
                 upAddon.stop(name);

@@ -9,7 +9,7 @@ namespace SelneDex;
 /// so renaming a field breaks data already stored.
 /// </summary>
 [Serializable]
-public class DanmuInfo
+public partial class DanmuInfo
 {
 	private string logText;
 

@@ -12,7 +12,7 @@ namespace SelneDex;
 /// Holds only the callback signatures the host application supplies for chat messages, gifts,
 /// errors and the count value.
 /// </summary>
-public class Public
+public partial class Public
 {
 	[Serializable]
 	public delegate void MyDelegate(DanmuInfo dmmsg);

@@ -205,7 +205,7 @@ namespace Danmu.Client
 				{
 					this.stream.Close();
 					this.stream.Dispose();
-					this.jj5mdede1();
+					this.OnDisconnected();
 					// Reconnect sets reconnectPending and then calls this, so the reconnect
 					// happens here. If the client is not connected, no reconnect takes place and
 					// the flag stays set.
@@ -255,7 +255,7 @@ namespace Danmu.Client
 				{
 					this.stream.Close();
 					this.stream.Dispose();
-					this.jj5mdede1();
+					this.OnDisconnected();
 				}
 				this.OnClosed();
 				int num = this.GetTimeout() + 1;

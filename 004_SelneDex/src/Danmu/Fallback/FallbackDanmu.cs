@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using SelneDex;
-using SelneDex.Public;
+using static SelneDex.Public;
 using log4net;
 using Newtonsoft.Json.Linq;
 
@@ -95,7 +95,7 @@ namespace Danmu.Fallback
 
 		public event MyDelegate AddDMLOG;
 
-		public event RPCC RPCHasChanged;
+		public event RoomPeopleChangedHandler RPCHasChanged;
 
 		public event MyDeExceptionlegate Add_Exception_Log;
 

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Timers;
 using SelneDex;
-using SelneDex.Public;
+using static SelneDex.Public;
 using log4net;
 using Newtonsoft.Json.Linq;
 using Timer = System.Timers.Timer;
@@ -103,7 +103,7 @@ namespace Danmu.Offline
 
 		public event MyDelegate AddDMLOG;
 
-		public event RPCC RPCHasChanged;
+		public event RoomPeopleChangedHandler RPCHasChanged;
 
 		public event MyDeExceptionlegate Add_Exception_Log;
 

@@ -2,7 +2,7 @@ using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Netios;
-using SelneDex.Public;
+using static SelneDex.Public;
 using Danmu.Client;
 using DanmuClient;
 using App.Streaming;
@@ -502,13 +502,13 @@ namespace SelneDex.BiliBili {
         public void AddNewLog(string logtext, string uid = "system", string nickname = "系统消息", string datetime = "未记录", int admin = 0, int member = 0, int vip = 0, string bilibiliuid = "null") {
             DanmuInfo item = new DanmuInfo {
                 logtext = logtext,
-                MessageType = uid,
+                type = uid,
                 bilibiliuid = (string.IsNullOrEmpty(bilibiliuid) ? "null" : bilibiliuid),
                 nickname = nickname,
                 datetime = datetime,
                 admin = admin,
                 member = member,
-                VipLevel = vip,
+                vip = vip,
                 roomid = RoomID
             };
             AddNewLog(item);
@@ -553,12 +553,12 @@ namespace SelneDex.BiliBili {
                     JObject val2 = (JObject)current;
                     DanmuInfo di = new DanmuInfo {
                         logtext = "弹幕：" + val2[(object)"text"].ToString(),
-                        MessageType = "danmu",
+                        type = "danmu",
                         bilibiliuid = val2[(object)"uid"].ToString(),
                         nickname = "昵称：" + val2[(object)"nickname"].ToString(),
                         datetime = val2[(object)"timeline"].ToString(),
                         admin = int.Parse(val2[(object)"isadmin"].ToString()),
-                        VipLevel = int.Parse(val2[(object)"vip"].ToString()),
+                        vip = int.Parse(val2[(object)"vip"].ToString()),
                         roomid = RoomID
                     };
                     // Only messages stamped within the last 10 seconds are kept. Because PollLoop
@@ -827,10 +827,9 @@ namespace SelneDex.BiliBili {
                 string value = BitConverter.ToString(data, 16, 4);
                 value = value.Replace("-", "");
                 if (s == "14") {
-                    // Convert.ToInt16 holds at most 16 bits, so a value above 0xFFFF throws and
-                    // the catch sets the count to -1. A packet shorter than 20 bytes also ends up
-                    // at -1.
-                    RoomPeopleCount = Convert.ToInt16(value, 16);
+                    // Read as an Int32, so a count above 32767 comes through whole. A packet
+                    // shorter than 20 bytes ends up at -1.
+                    RoomPeopleCount = Convert.ToInt32(value, 16);
                 }
             } catch (Exception) {
                 RoomPeopleCount = -1;
@@ -885,7 +884,7 @@ namespace SelneDex.BiliBili {
                     }
                     AddNewLog(new DanmuInfo {
                         logtext = text2,
-                        MessageType = "danmu",
+                        type = "danmu",
                         nickname = text4,
                         admin = num,
                         bilibiliuid = text3,
@@ -907,7 +906,7 @@ namespace SelneDex.BiliBili {
                             text5 = "收到 " + text6 + " 赠送了" + val3[(object)"num"].ToString() + "个" + val3[(object)"giftName"].ToString() + "，谢谢！";
                             AddNewLog(new DanmuInfo {
                                 logtext = text5,
-                                MessageType = "gift",
+                                type = "gift",
                                 nickname = "道具娘",
                                 admin = 0,
                                 bilibiliuid = bilibiliuid,
@@ -919,7 +918,7 @@ namespace SelneDex.BiliBili {
                             num2 = int.Parse(val3[(object)"isadmin"].ToString());
                             AddNewLog(new DanmuInfo {
                                 logtext = "欢迎老爷：" + text6 + "进入直播间！",
-                                MessageType = "wellcom",
+                                type = "wellcom",
                                 nickname = text6,
                                 admin = num2,
                                 member = 1,

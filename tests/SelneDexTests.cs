@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using App.Streaming;
+using SelneDex;
+using SelneDex.BiliBili;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>One DanmuClient2 for the whole run: its feed client is static, as in the Host.</summary>
+    public static class Room
+    {
+        public static readonly DanmuClient2 Client = new DanmuClient2();
+        public static readonly List<DanmuInfo> Lines = new List<DanmuInfo>();
+        public static readonly List<int> Counts = new List<int>();
+
+        static Room()
+        {
+            Client.AddDMLOG += d => { lock (Lines) Lines.Add(d); };
+            Client.RPCHasChanged += c => { lock (Counts) Counts.Add(c); };
+            Client.Add_Exception_Log += e => { };
+        }
+
+        public static byte[] Packet(string json, byte op = 5)
+        {
+            var body = Encoding.UTF8.GetBytes(json);
+            var header = new byte[] { 0, 0, 0, 0, 0, 16, 0, 1, 0, 0, 0, op, 0, 0, 0, 0 };
+            var length = BitConverter.GetBytes(16 + body.Length);
+            Array.Reverse(length);
+            Array.Copy(length, header, 4);
+            return header.Concat(body).ToArray();
+        }
+    }
+
+    [Collection("room")]
+    public class DanmuClient2Tests
+    {
+        [Fact]
+        public void ChatGiftAndWelcomePacketsComeOutTyped()
+        {
+            lock (Room.Lines) Room.Lines.Clear();
+            Room.Client.exqJson(Room.Packet("{\"info\":[[0],\"你好\",[42,\"观众\",1]],\"cmd\":\"DANMU_MSG\"}"));
+            Room.Client.exqJson(Room.Packet("{\"cmd\":\"SEND_GIFT\",\"data\":{\"uname\":\"甲\",\"num\":3,\"giftName\":\"辣条\"}}"));
+            Room.Client.exqJson(Room.Packet("{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"乙\",\"isadmin\":0}}"));
+
+            var lines = Room.Lines.ToArray();
+            Assert.Equal(new[] { "danmu", "gift", "wellcom" }, lines.Select(l => l.type));
+            Assert.Equal("你好", lines[0].logtext);
+            Assert.Equal("[管]观众", lines[0].nickname);
+            Assert.Equal("42", lines[0].bilibiliuid);
+            Assert.Equal("收到 甲 赠送了3个辣条，谢谢！", lines[1].logtext);
+            Assert.Equal("欢迎老爷：乙进入直播间！", lines[2].logtext);
+        }
+
+        [Fact]
+        public void TwoMessagesInOnePacketAreBothParsed()
+        {
+            lock (Room.Lines) Room.Lines.Clear();
+            Room.Client.exqJson(Room.Packet("{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"丙\",\"isadmin\":0}}{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"丁\",\"isadmin\":1}}"));
+            Assert.Equal(new[] { "欢迎老爷：丙进入直播间！", "欢迎老爷：丁进入直播间！" }, Room.Lines.Select(l => l.logtext));
+        }
+
+        [Fact]
+        public void ViewerCountAbove32767ComesThroughWhole()
+        {
+            var packet = new byte[] { 0, 0, 0, 0x14, 0, 16, 0, 1, 0, 0, 0, 3, 0, 0, 0, 1, 0x00, 0x01, 0x86, 0xA0 };
+            lock (Room.Counts) Room.Counts.Clear();
+            Room.Client.exqJson(packet);
+            Assert.Equal(100000, Room.Counts.Last());
+            Assert.Equal(100000, Room.Client.RoomPeopleCount);
+        }
+
+        [Fact]
+        public void PollAnswerKeepsOnlyLinesOfTheLastTenSeconds()
+        {
+            string Line(string text, DateTime at) =>
+                "{\"text\":\"" + text + "\",\"uid\":7,\"nickname\":\"n\",\"timeline\":\"" + at.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"isadmin\":0,\"vip\":1}";
+            var json = "{\"data\":{\"room\":[" + Line("old", DateTime.Now.AddSeconds(-60)) + "," + Line("new", DateTime.Now) + "]}}";
+
+            var lines = Room.Client.parse(json);
+
+            var line = Assert.Single(lines);
+            Assert.Equal("弹幕：new", line.logtext);
+            Assert.Equal("danmu", line.type);
+            Assert.Equal(1, line.vip);
+        }
+    }
+
+    public class PeriodicStreamWriterTests
+    {
+        [Fact]
+        public void WritesThePacketEachPeriodAndStopsWhenTold()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var sender = new TcpClient())
+            {
+                sender.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var receiver = listener.AcceptTcpClient())
+                {
+                    var writer = PeriodicStreamWriter.GetInstance();
+                    Assert.Same(writer, PeriodicStreamWriter.GetInstance());
+                    writer.SetStream(sender.GetStream());
+                    writer.SetPacket(new byte[] { 9, 1, 2, 3, 9 }, 1, 3).StartSending(100);
+                    Thread.Sleep(550);
+                    writer.StopSending();
+                    Thread.Sleep(300);
+
+                    var stream = receiver.GetStream();
+                    var buffer = new byte[1024];
+                    int got = 0;
+                    while (stream.DataAvailable)
+                        got += stream.Read(buffer, got, buffer.Length - got);
+                    Assert.InRange(got / 3, 3, 6);
+                    Assert.Equal(0, got % 3);
+                    Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Take(3));
+                    Thread.Sleep(300);
+                    Assert.False(stream.DataAvailable);
+                }
+            }
+            listener.Stop();
+        }
+    }
+}
