@@ -10,6 +10,8 @@ using SelneDex;
 using SelneDex.BiliBili;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>One DanmuClient2 for the whole run: its feed client is static, as in the Host.</summary>
@@ -26,6 +28,20 @@ namespace Tests
             Client.Add_Exception_Log += e => { };
         }
 
+        public static string[] Texts()
+        {
+            lock (Lines) return Lines.Select(l => l.logtext).ToArray();
+        }
+
+        /// <summary>Joins the room on the stand-in unless it is joined already.</summary>
+        public static void Join(string id = "1234")
+        {
+            if (Client.InProcess && Client.isConnected)
+                return;
+            Client.Start(id);
+            Wait.For(() => Client.isConnected && Client.RoomPeopleCount > 0);
+        }
+
         public static byte[] Packet(string json, byte op = 5)
         {
             var body = Encoding.UTF8.GetBytes(json);
@@ -37,7 +53,26 @@ namespace Tests
         }
     }
 
-    [Collection("room")]
+    public static class Wait
+    {
+        public static void For(Func<bool> done, int seconds = 15)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Drives the site's stand-in (stubs/bilibili): push or drop.</summary>
+        public static void Standin(string verb, string query)
+        {
+            using (var web = new WebClient { Encoding = Encoding.UTF8 })
+                web.DownloadString("http://127.0.0.1/_standin/" + verb + "?" + query);
+        }
+    }
+
     public class DanmuClient2Tests
     {
         [Fact]
