@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using SelneDex;
 
 namespace 智能聊天
 {
