@@ -20,10 +20,16 @@ namespace Tests
         public static readonly DanmuClient2 Client = new DanmuClient2();
         public static readonly List<DanmuInfo> Lines = new List<DanmuInfo>();
         public static readonly List<int> Counts = new List<int>();
+        /// <summary>Where the room's lines go on to, as the Host hands them to controller.SendDMLog.</summary>
+        public static Action<DanmuInfo> Forward;
 
         static Room()
         {
-            Client.AddDMLOG += d => { lock (Lines) Lines.Add(d); };
+            Client.AddDMLOG += d =>
+            {
+                lock (Lines) Lines.Add(d);
+                Forward?.Invoke(d);
+            };
             Client.RPCHasChanged += c => { lock (Counts) Counts.Add(c); };
             Client.Add_Exception_Log += e => { };
         }

@@ -157,7 +157,7 @@ namespace 智能聊天
                 Method = "POST",
                 URL = "http://openapi.tuling123.com/openapi/api/v2",
                 ContentType = "application/json",
-                Postdata = request.ToString(Formatting.None)
+                Postdata = JsonConvert.SerializeObject(request)
             };
             var response = JsonConvert.DeserializeObject<JObject>(new HttpHelper().GetHtml(http).Html);
             if (response == null)

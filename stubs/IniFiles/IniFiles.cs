@@ -1,6 +1,7 @@
 // Stand-in for the plug-in's outside INI helper (IniFiles), which no registry here serves: the members
 // the plug-in calls, handing on to the ini-parser package. Every call reads the file again, and every
-// write saves it at once (UTF-8). Only '#' starts a comment, so a value may hold ';' (cookies do).
+// write saves it at once (UTF-8), one call at a time as with the system's INI calls. Only '#' starts a
+// comment, so a value may hold ';' (cookies do).
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -10,6 +11,7 @@ using IniParser.Model;
 
 public class IniFiles
 {
+    private static readonly object fileLock = new object();
     private readonly string fileName;
     private readonly FileIniDataParser parser = new FileIniDataParser();
 
@@ -25,7 +27,8 @@ public class IniFiles
 
     private IniData Load()
     {
-        return File.Exists(fileName) ? parser.ReadFile(fileName, Encoding.UTF8) : new IniData();
+        lock (fileLock)
+            return File.Exists(fileName) ? parser.ReadFile(fileName, Encoding.UTF8) : new IniData();
     }
 
     public string ReadString(string section, string ident, string defaultValue)
@@ -58,10 +61,13 @@ public class IniFiles
 
     public void WriteString(string section, string ident, string value)
     {
-        IniData data = Load();
-        if (!data.Sections.ContainsSection(section)) data.Sections.AddSection(section);
-        data[section][ident] = value ?? "";
-        Save(data);
+        lock (fileLock)
+        {
+            IniData data = Load();
+            if (!data.Sections.ContainsSection(section)) data.Sections.AddSection(section);
+            data[section][ident] = value ?? "";
+            Save(data);
+        }
     }
 
     public void WriteInteger(string section, string ident, int value)
@@ -76,9 +82,12 @@ public class IniFiles
 
     public void EraseSection(string section)
     {
-        IniData data = Load();
-        data.Sections.RemoveSection(section);
-        Save(data);
+        lock (fileLock)
+        {
+            IniData data = Load();
+            data.Sections.RemoveSection(section);
+            Save(data);
+        }
     }
 
     private void Save(IniData data)
