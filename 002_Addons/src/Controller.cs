@@ -463,7 +463,7 @@ namespace Addons
         {
             string target = AppDomain.CurrentDomain.BaseDirectory + "Addons\\";
             // The temporary folder is "atmp", a sibling of Addons under the base directory.
-            string source = target.Replace(("\\Addons\\"), ("\\atmp\\"));
+            string source = AppDomain.CurrentDomain.BaseDirectory + "atmp\\";
             Copy7zDirectory(target, source);
 
             // The package is unpacked into source and then placed into target. New add-ons take
