@@ -23,7 +23,7 @@ if [ ! -f "$state/server.key" ] || ! cmp -s "$state/ca.crt" /usr/local/share/ca-
   update-ca-certificates >/dev/null 2>&1
 fi
 
-pkill -f "$here/server.py" 2>/dev/null || true
+pkill -f "stubs/bilibili/server.py" 2>/dev/null || true
 sleep 0.5
 nohup python3 "$here/server.py" "$state/server.crt" "$state/server.key" > "$state/server.log" 2>&1 &
 for _ in $(seq 1 50); do
