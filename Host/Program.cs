@@ -41,7 +41,6 @@ namespace Host
 
             // Typed lines are run on this thread, which runs the Windows Forms message loop.
             var ui = new Control();
-            ui.CreateControl();
             IntPtr handle = ui.Handle;
             new Thread(() =>
             {

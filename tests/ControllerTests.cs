@@ -27,7 +27,6 @@ namespace Tests
             var thread = new Thread(() =>
             {
                 made = new Control();
-                made.CreateControl();
                 IntPtr handle = made.Handle;
                 ready.Set();
                 Application.Run();
