@@ -263,20 +263,26 @@ namespace Tests
             string zip = Path.Combine(Path.GetTempPath(), "addon-pack.zip");
             File.Delete(zip);
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(archive.CreateEntry("打包插件.dll").Open()))
-                writer.Write("packed");
-            string installed = Path.Combine(Install.Addons, "打包插件.dll"), temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "atmp");
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry("打包插件.dll").Open()))
+                    writer.Write("packed");
+                using (var writer = new StreamWriter(archive.CreateEntry("说明/readme.txt").Open()))
+                    writer.Write("read me");
+            }
+            string installed = Path.Combine(Install.Addons, "打包插件.dll"), folder = Path.Combine(Install.Addons, "说明"), temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "atmp");
             try
             {
                 new Controller().InstallZipPack(zip);
                 Ui.Answer("安装完成");
                 Assert.Equal("packed", File.ReadAllText(installed));
+                Assert.Equal("read me", File.ReadAllText(Path.Combine(folder, "readme.txt")));
                 Assert.True(File.Exists(Path.Combine(temp, "打包插件.dll")));
                 Assert.True(File.Exists(Dll));
             }
             finally
             {
                 File.Delete(installed);
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 if (Directory.Exists(temp)) Directory.Delete(temp, true);
             }
         }

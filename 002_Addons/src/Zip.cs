@@ -70,7 +70,7 @@ namespace Addons
                 {
                     if (System.IO.Directory.Exists(s))
                     { //如果是文件夹  
-                        string TempPath = aa + "\\" + s.Substring(s.LastIndexOf("\\") + 1);
+                        string TempPath = aa + "\\" + System.IO.Path.GetFileName(s);
                         if (!System.IO.Directory.Exists(TempPath))
                         {
                             System.IO.Directory.CreateDirectory(TempPath);  //创建新的文件夹  
@@ -81,7 +81,7 @@ namespace Addons
                     else
                     {//如果是文件  
                         //复制文件  
-                        String filePath = s.Substring(s.LastIndexOf("\\") + 1);
+                        String filePath = System.IO.Path.GetFileName(s);
                         filePath = aa + "\\" + filePath;
                         if (!System.IO.Directory.Exists(aa))
                             System.IO.Directory.CreateDirectory(aa);
