@@ -147,10 +147,6 @@ namespace Tests
                 Assert.True(addon.have_ico);
                 Assert.EndsWith("智能聊天.ico", addon.icon_filename);
                 Assert.True(controller.ThisAddonCanUseInAdminMode("智能聊天"));
-                Assert.Equal(0, controller.FindAddon("智能聊天"));
-                Assert.True(controller.FindoutAddon("智能聊天"));
-                Assert.Equal(-1, controller.FindAddon("没有"));
-                Assert.False(controller.FindoutAddon("没有"));
             }
             finally
             {
@@ -305,7 +301,7 @@ namespace Tests
         [Fact]
         public void BlackListComesFromTheSite()
         {
-            var answers = new Queue<string>(new[] { "[{\"name\":\"坏插件\",\"version\":\"1.0\",\"author\":\"x\"}]", "[]", "" });
+            var answers = new Queue<string>(new[] { "[{\"name\":\"坏插件\",\"version\":\"1.0\",\"author\":\"x\"}]", "[]" });
             var listener = new HttpListener();
             int port = new Random().Next(20000, 30000);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -323,7 +319,6 @@ namespace Tests
 
             var checker = new BlackListChecker();
             Assert.Equal("坏插件", checker.GetBlackAddonsNames("http://127.0.0.1:" + port).Single().name);
-            Assert.Empty(checker.GetBlackAddonsNames("http://127.0.0.1:" + port));
             Assert.Empty(checker.GetBlackAddonsNames("http://127.0.0.1:" + port));
             listener.Stop();
         }

@@ -23,13 +23,16 @@ namespace Tests
                 Room.Texts().Take(4));
             Assert.All(Room.Lines.Take(4), l => Assert.Equal("system", l.type));
 
-            Wait.Standin("push", "room=1234&kind=chat&text=hi&uid=5&uname=viewer");
+            Wait.Standin("push", "room=1234&kind=chat&text=hi&uid=5&uname=viewer&isadmin=1");
             Wait.Standin("push", "room=1234&kind=gift&uname=A&gift=flower&num=2");
             Wait.Standin("push", "room=1234&kind=welcome&uname=B");
             Wait.For(() => Room.Lines.Count(l => l.type != "system") >= 3);
             lock (Room.Lines)
                 Assert.Equal(new[] { "danmu:hi", "gift:收到 A 赠送了2个flower，谢谢！", "wellcom:欢迎老爷：B进入直播间！" },
                     Room.Lines.Where(l => l.type != "system").Select(l => l.type + ":" + l.logtext).OrderBy(t => t, StringComparer.Ordinal));
+            var chat = Room.Lines.Single(l => l.type == "danmu");
+            Assert.Equal("[管]viewer", chat.nickname);
+            Assert.Equal("5", chat.bilibiliuid);
         }
 
         [Fact]

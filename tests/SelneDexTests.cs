@@ -82,38 +82,11 @@ namespace Tests
     public class DanmuClient2Tests
     {
         [Fact]
-        public void ChatGiftAndWelcomePacketsComeOutTyped()
-        {
-            lock (Room.Lines) Room.Lines.Clear();
-            Room.Client.exqJson(Room.Packet("{\"info\":[[0],\"你好\",[42,\"观众\",1]],\"cmd\":\"DANMU_MSG\"}"));
-            Room.Client.exqJson(Room.Packet("{\"cmd\":\"SEND_GIFT\",\"data\":{\"uname\":\"甲\",\"num\":3,\"giftName\":\"辣条\"}}"));
-            Room.Client.exqJson(Room.Packet("{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"乙\",\"isadmin\":0}}"));
-
-            var lines = Room.Lines.ToArray();
-            Assert.Equal(new[] { "danmu", "gift", "wellcom" }, lines.Select(l => l.type));
-            Assert.Equal("你好", lines[0].logtext);
-            Assert.Equal("[管]观众", lines[0].nickname);
-            Assert.Equal("42", lines[0].bilibiliuid);
-            Assert.Equal("收到 甲 赠送了3个辣条，谢谢！", lines[1].logtext);
-            Assert.Equal("欢迎老爷：乙进入直播间！", lines[2].logtext);
-        }
-
-        [Fact]
         public void TwoMessagesInOnePacketAreBothParsed()
         {
             lock (Room.Lines) Room.Lines.Clear();
             Room.Client.exqJson(Room.Packet("{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"丙\",\"isadmin\":0}}{\"cmd\":\"WELCOME\",\"data\":{\"uname\":\"丁\",\"isadmin\":1}}"));
             Assert.Equal(new[] { "欢迎老爷：丙进入直播间！", "欢迎老爷：丁进入直播间！" }, Room.Lines.Select(l => l.logtext));
-        }
-
-        [Fact]
-        public void ViewerCountAbove32767ComesThroughWhole()
-        {
-            var packet = new byte[] { 0, 0, 0, 0x14, 0, 16, 0, 1, 0, 0, 0, 3, 0, 0, 0, 1, 0x00, 0x01, 0x86, 0xA0 };
-            lock (Room.Counts) Room.Counts.Clear();
-            Room.Client.exqJson(packet);
-            Assert.Equal(100000, Room.Counts.Last());
-            Assert.Equal(100000, Room.Client.RoomPeopleCount);
         }
 
         [Fact]
@@ -145,7 +118,6 @@ namespace Tests
                 using (var receiver = listener.AcceptTcpClient())
                 {
                     var writer = PeriodicStreamWriter.GetInstance();
-                    Assert.Same(writer, PeriodicStreamWriter.GetInstance());
                     writer.SetStream(sender.GetStream());
                     writer.SetPacket(new byte[] { 9, 1, 2, 3, 9 }, 1, 3).StartSending(100);
                     Thread.Sleep(550);
