@@ -57,9 +57,9 @@ def push(room, message):
     return len(socks)
 
 
-def chat(room, text, uid, uname, isadmin=0, vip=0):
+def chat(room, text, uid, uname, isadmin=0):
     room = real_id(room)
-    line = {"text": text, "uid": int(uid), "nickname": uname, "isadmin": int(isadmin), "vip": int(vip),
+    line = {"text": text, "uid": int(uid), "nickname": uname, "isadmin": int(isadmin), "vip": 0,
             "timeline": datetime.now().strftime("%Y-%m-%d %H:%M:%S")}
     with LOCK:
         RECENT.setdefault(room, []).append(line)
@@ -241,17 +241,6 @@ class Web(BaseHTTPRequestHandler):
             HASHES.discard(h)
             if acc is None or acc["password"] != plain[len(h):]:
                 return self.answer({"code": -629, "message": "账号或者密码错误"})
-            return self.answer(login_answer(acc))
-        if path == "/api/oauth2/info":
-            acc = SESSIONS.get(q.get("access_token", ""))
-            if acc is None:
-                return self.answer({"code": -101, "message": "账号未登录", "ts": int(time.time())})
-            return self.answer({"code": 0, "ts": int(time.time()),
-                                "data": {"mid": int(acc["mid"]), "access_token": q["access_token"], "expires_in": 2592000}})
-        if path == "/api/oauth2/refreshToken":
-            acc = SESSIONS.get(q.get("access_token", ""))
-            if acc is None:
-                return self.answer({"code": -101, "message": "账号未登录"})
             return self.answer(login_answer(acc))
         self.answer({"code": -404, "message": "not found"}, 404)
 

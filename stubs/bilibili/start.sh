@@ -23,9 +23,10 @@ if [ ! -f "$state/server.key" ] || ! cmp -s "$state/ca.crt" /usr/local/share/ca-
   update-ca-certificates >/dev/null 2>&1
 fi
 
-pkill -f "stubs/bilibili/server.py" 2>/dev/null || true
-sleep 0.5
+# The ports are shared: the stand-in started last time, by the id saved then, goes first.
+[ -f "$state/server.pid" ] && kill "$(cat "$state/server.pid")" 2>/dev/null && sleep 0.5
 nohup python3 "$here/server.py" "$state/server.crt" "$state/server.key" > "$state/server.log" 2>&1 &
+echo $! > "$state/server.pid"
 for _ in $(seq 1 50); do
   grep -q "stand-in ready" "$state/server.log" && exit 0
   sleep 0.2
