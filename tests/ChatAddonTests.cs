@@ -117,6 +117,21 @@ namespace Tests
             Assert.NotEmpty(ini.ReadString("Base", "ACCESS_TOKEN", ""));
             Assert.NotEmpty(ini.ReadString("Base", "REFRESH_TOKEN", ""));
             controller.Stop();
+
+            // The site answers with an error page: the sign-in steps report it instead of throwing.
+            Wait.Standin("outage", "seconds=20");
+            try
+            {
+                controller = Install.Start(Install.Account + "ACCESS_TOKEN=stale\n", log);
+                controller.SendDMLog(Install.Line("danmu", "hi"));
+                Wait.For(() => Log().Contains("智能聊天插件:GetPublicKey异常"));
+                Assert.Contains("智能聊天插件:CheckCookie异常，尝试进行重新登录", Log());
+                controller.Stop();
+            }
+            finally
+            {
+                Wait.Standin("outage", "seconds=0");
+            }
         }
 
         [Fact]
@@ -179,10 +194,11 @@ namespace Tests
             controller.SendDMLog(Install.Line("danmu", "hi"));
             Wait.For(() => Sent().Length >= 3);
             Assert.Equal(new[] { "一", "二", "一" }, Sent().Take(3));
-            // The add-on's timer runs on after stop; start again on an ini without auto-send so it sends no more.
-            File.WriteAllText(Install.IniFile, Install.Account);
-            controller.SendCommand("智能聊天", "start");
             Done(controller);
+            System.Threading.Thread.Sleep(1500);
+            int sent = Sent().Length;
+            System.Threading.Thread.Sleep(2500);
+            Assert.Equal(sent, Sent().Length);
         }
 
         [Fact]

@@ -67,7 +67,7 @@ namespace 智能聊天
             http.Method = "GET";
             http.URL = $"https://api.live.bilibili.com/User/getUserInfo?ts=" + Time();
             var result = new HttpHelper().GetHtml(http);
-            var response = JsonConvert.DeserializeObject<JObject>(result.Html);
+            var response = ParseJson(result.Html);
             if (response == null)
             {
                 pluginInstance.SendMSG("CheckCookie异常，尝试进行重新登录", false);
@@ -127,7 +127,7 @@ namespace 智能聊天
             http.URL = $"https://passport.bilibili.com/api/oauth2/refreshToken";
             http.Postdata = BuildHttpQuery(Sign(payload));
             var result = new HttpHelper().GetHtml(http);
-            var response = JsonConvert.DeserializeObject<JObject>(result.Html);
+            var response = ParseJson(result.Html);
 
             if (response == null)
             {
@@ -157,7 +157,7 @@ namespace 智能聊天
             http.Method = "GET";
             http.URL = $"https://passport.bilibili.com/api/oauth2/info?" + BuildHttpQuery(Sign(payload));
             var result = new HttpHelper().GetHtml(http);
-            var response = JsonConvert.DeserializeObject<JObject>(result.Html);
+            var response = ParseJson(result.Html);
             if (response == null)
             {
                 pluginInstance.SendMSG("CheckToken异常", false);
@@ -229,7 +229,7 @@ namespace 智能聊天
             http.URL = "https://passport.bilibili.com/api/v2/oauth2/login";
             http.Postdata = BuildHttpQuery(Sign(payload));
             var result = new HttpHelper().GetHtml(http);
-            var response = JsonConvert.DeserializeObject<JObject>(result.Html);
+            var response = ParseJson(result.Html);
 
             if (response == null)
             {
@@ -259,6 +259,22 @@ namespace 智能聊天
             return true;
         }
 
+        /// <summary>
+        /// A body that is not JSON, such as an error page, counts as no answer: null, like an empty
+        /// body.
+        /// </summary>
+        private static JObject ParseJson(string html)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<JObject>(html);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
         private static void ParseCookies(string jsonCookieArr)
         {
             // Expects a JSON array of objects with name and value fields, as found under
@@ -281,7 +297,7 @@ namespace 智能聊天
             http.URL = $"https://passport.bilibili.com/api/oauth2/getKey";
             http.Postdata = BuildHttpQuery(Sign(null));
             var result = new HttpHelper().GetHtml(http);
-            var response = JsonConvert.DeserializeObject<JObject>(result.Html);
+            var response = ParseJson(result.Html);
             if (response == null)
             {
                 pluginInstance.SendMSG("GetPublicKey异常", false);

@@ -21,7 +21,7 @@ namespace 智能聊天
         public static Option option;
         public static string iniPath = Application.StartupPath + "\\Addons\\智能聊天.ini";
 
-        private bool Tking = false;
+        private int Tking = 0;
         //---------------------------------------------------
         private System.Timers.Timer autoFK = new System.Timers.Timer();
         public plugin()
@@ -66,6 +66,9 @@ namespace 智能聊天
 
         public void stop()
         {
+            // start adds the handler again and dmshow enables the timer again.
+            this.autoFK.Enabled = false;
+            this.autoFK.Elapsed -= new ElapsedEventHandler(AutoFK_Elapsed);
             新蒙蔽机器人.plugin.getIns().stop();
         }
         public void dmshow(string danmuInfo)
@@ -100,14 +103,13 @@ namespace 智能聊天
                 {
                     // At most one thread is waiting at a time: it sleeps GInterval and then calls
                     // Operate.TKGift. Messages that arrive during the wait start no new thread.
-                    if (!Tking)
+                    if (Interlocked.Exchange(ref Tking, 1) == 0)
                     {
-                        Tking = true;
                         Thread thd = new Thread(new ThreadStart(() =>
                         {
                             Thread.Sleep(option.GInterval);
                             Operate.TKGift();
-                            Tking = false;
+                            Tking = 0;
                         }));
                         thd.Start();
                     }

@@ -6,7 +6,8 @@ host names at 127.0.0.1 and makes them a trusted certificate):
 - the chat feed on TCP 788, in the packets DanmuClient2 writes and reads;
 - HTTP (80) and HTTPS (443) for live.bilibili.com, api.live.bilibili.com, passport.bilibili.com
   and openapi.tuling123.com: the room page, room info, recent chat, sign-in, send, chat robot;
-- /_standin/push and /_standin/drop on any of those ports, to drive the feed in runs and tests.
+- /_standin/push and /_standin/drop on any of those ports, to drive the feed in runs and tests;
+  /_standin/outage, the sign-in hosts answering with an error page for some seconds.
 Rooms, accounts and robot keys come from data.json beside this file.
 """
 import base64, json, os, secrets, socket, socketserver, ssl, struct, sys, threading, time
@@ -25,6 +26,7 @@ FEEDS = {}        # real room id -> list of sockets joined to it
 RECENT = {}       # real room id -> recent chat lines for /ajax/msg
 SESSIONS = {}     # SESSDATA / access token -> account
 HASHES = set()
+OUTAGE = [0.0]    # until when the sign-in hosts answer with an error page
 KEY = rsa.generate_private_key(public_exponent=65537, key_size=1024)
 PUBLIC_PEM = KEY.public_key().public_bytes(serialization.Encoding.PEM,
                                            serialization.PublicFormat.SubjectPublicKeyInfo).decode()
@@ -192,6 +194,11 @@ class Web(BaseHTTPRequestHandler):
             return self.answer({"sent": self.push(q)})
         if path == "/_standin/drop":
             return self.answer({"dropped": drop(q["room"], float(q.get("seconds", 5)))})
+        if path == "/_standin/outage":
+            OUTAGE[0] = time.time() + float(q.get("seconds", 5))
+            return self.answer({"until": OUTAGE[0]})
+        if host in ("passport.bilibili.com", "api.live.bilibili.com") and time.time() < OUTAGE[0]:
+            return self.answer("<html><body><h1>502 Bad Gateway</h1></body></html>", 502, "text/html")
         if host == "openapi.tuling123.com" and path == "/openapi/api/v2":
             return self.answer(self.robot())
         if host == "passport.bilibili.com":
