@@ -21,7 +21,7 @@ namespace Host
             BasicConfigurator.Configure();
             ILog log = LogManager.GetLogger("Host");
 
-            var controller = new Controller { logger = log };
+            var controller = new Controller(log);
             Model.loger = log;
             controller.AddAddonLOG += (msg, title) => Console.WriteLine("[插件] " + msg);
             controller.AddAddonAction += (msg, name) => Console.WriteLine("[行为 " + name + "] " + msg);

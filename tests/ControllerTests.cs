@@ -59,12 +59,14 @@ namespace Tests
         private static IEnumerable<Control> All(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-        /// <summary>Waits for a message box that says the text, and clicks it away.</summary>
-        public static void Answer(string text)
+        /// <summary>Waits for a message box that says the text ("": any), clicks it away, and gives back what it said.</summary>
+        public static string Answer(string text)
         {
             Form box = Find(f => Text(f).Contains(text));
+            string said = Text(box);
             Click(box);
             Wait.For(() => !Application.OpenForms.Cast<Form>().Contains(box));
+            return said;
         }
     }
 
@@ -274,6 +276,16 @@ namespace Tests
                 Assert.Equal("read me", File.ReadAllText(Path.Combine(folder, "readme.txt")));
                 Assert.True(File.Exists(Path.Combine(temp, "打包插件.dll")));
                 Assert.True(File.Exists(Dll));
+
+                // A pack that is no zip, and one whose folder would land on a file: the error is shown, not success.
+                File.WriteAllText(zip, "no zip");
+                new Controller().InstallZipPack(zip);
+                Assert.DoesNotContain("安装完成", Ui.Answer(""));
+                File.Delete(zip);
+                using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                    archive.CreateEntry("打包插件.dll/readme.txt");
+                new Controller().InstallZipPack(zip);
+                Assert.DoesNotContain("安装完成", Ui.Answer(""));
             }
             finally
             {

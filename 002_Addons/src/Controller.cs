@@ -41,8 +41,9 @@ namespace Addons
         /// </summary>
         private static AddonServiceClient serviceClient;
 
-        public Controller()
+        public Controller(ILog logger = null)
         {
+            this.logger = logger;
             DBcon = new Model();
             DM_skin_name = "Default";
             serviceClient = new AddonServiceClient(logger);
@@ -630,6 +631,8 @@ namespace Addons
             }
             else
             {
+                // An add-on that is not on the bar frees no slot.
+                if (_temp.quickstart == 0) return;
                 // Later slots move down to close the gap. With slots 1, 2 and 3 and slot 2
                 // removed, the loop starts at 3 and the add-on in slot 3 becomes 2.
                 int backup = _temp.quickstart + 1;

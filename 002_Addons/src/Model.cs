@@ -82,8 +82,10 @@ namespace Addons
             {
                 addon_list.Save(AppDomain.CurrentDomain.BaseDirectory + @"Addons\status.xml");
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (loger != null)
+                    loger.Error("保存插件状态错误", e);
             }
         }
 

@@ -52,13 +52,18 @@ namespace Addons{
                 ufc = client.UseService<IUpAddon>();
                 manager=client.UseService<IManager>();
                 ufcApp=client.UseService<IUfcApp>();
-                // Throws when RunUFC skipped the launch and left the timer null; the empty catch
-                // then leaves canUse false.
+                // Throws when RunUFC skipped the launch and left the timer null; the catch then
+                // leaves canUse false.
                 timer.Enabled=true;
                 ufcApp.alive();
                 canUse=true;
             }
-            catch (System.Exception) {
+            catch (System.Exception e) {
+                canUse=false;
+                if (logger != null)
+                {
+                    logger.Warn("UFC握手失败", e);
+                }
             }
         }
 
@@ -81,9 +86,11 @@ namespace Addons{
                 catch (Exception)
                 {
                     canUse = false;
-                    // Relaunches the host but does not reconnect or set canUse back to true, so
-                    // the heartbeat stays off afterwards.
+                    // Relaunches the host and connects again as the constructor does; InitUfcApp
+                    // sets canUse back to true once the host answers.
                     RunUFC();
+                    Thread.Sleep(1000);
+                    InitUfcApp();
                 }   
             }
         }
@@ -97,6 +104,7 @@ namespace Addons{
                 if (hasUFC && !noJars) {
                     // Each launch makes a new 5-second heartbeat timer that stays disabled until
                     // InitUfcApp enables it.
+                    timer?.Dispose();
                     timer=new System.Timers.Timer(5000);
                     timer.Elapsed+=Timer_Elapsed;
                     // Disposing only frees the handle; the Java process keeps running and is
@@ -105,6 +113,7 @@ namespace Addons{
                     {
                         proc.StartInfo.FileName = "javaw.exe";
                         proc.StartInfo.Arguments = "-jar ufc.jar";
+                        proc.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
                         proc.StartInfo.UseShellExecute=false;
                         proc.StartInfo.CreateNoWindow = true;
                         proc.Start(); 
@@ -130,9 +139,7 @@ namespace Addons{
             bool res=true;
             var files=Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "Addons");
             foreach(var file in files) {
-                // Matches ".jar" anywhere after the first character of the full path, not only at
-                // the end.
-                if (file.LastIndexOf(".jar") > 0) {
+                if (file.EndsWith(".jar")) {
                     res=false;
                     break;
                 }
@@ -210,7 +217,7 @@ namespace Addons{
 
         public void ShutdownUFC() {
             timer?.Stop();
-            if (ufcApp != null)
+            if (ufcApp != null && canUse == true)
             {
                 ufcApp.shutdown();
             }
@@ -222,22 +229,22 @@ namespace Addons{
             {
                 // manager is null when the host never connected; canUse alone does not rule that
                 // out.
-                return manager.getJavaUpassistantAddon();
+                return manager?.getJavaUpassistantAddon();
             }
             return null;
         }
 
         /// <summary>
-        /// These two calls skip the canUse check and throw when manager is null.
+        /// These two calls skip the canUse check and do nothing when manager is null.
         /// </summary>
         public void SetEnable(string addonName,bool isEnable)
         {
-            manager.setEnable(addonName, isEnable);
+            manager?.setEnable(addonName, isEnable);
         }
 
         public void UninstallUFCAddon(string addonName)
         {
-            manager.uninstallAddon(addonName);
+            manager?.uninstallAddon(addonName);
         }
     }
 }

@@ -49,6 +49,7 @@ namespace Addons
             }
             catch (Exception)
             {
+                throw;
             }
         }
         /// <summary>  
@@ -94,6 +95,7 @@ namespace Addons
             {
                 if (Model.loger != null)
                     Model.loger.Info("文件夹复制错误", e);
+                throw;
             }
         }
 

@@ -65,6 +65,7 @@ namespace Addons.Client
                 {
                     pro.StartInfo.FileName = "java.exe";
                     pro.StartInfo.Arguments = "-jar ufc.jar";
+                    pro.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     pro.StartInfo.UseShellExecute = false;
                     pro.StartInfo.CreateNoWindow = true;
                     pro.Start();
@@ -155,7 +156,10 @@ namespace Addons.Client
         public void Shutdown()
         {
             aliveTimer.Stop();
-            var ReturnValue = client.Invoke("shutdown");
+            if (connected)
+            {
+                var ReturnValue = client.Invoke("shutdown");
+            }
         }
 
         public List<Addon> GetJavaAssistantAddons()
