@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using App.Streaming;
+using SelneDex;
+using SelneDex.BiliBili;
 using Xunit;
 
 namespace Tests
@@ -60,6 +63,26 @@ namespace Tests
             Wait.For(() => Room.Texts().Contains("2号引擎置为待命..."), 20);
             Assert.Single(Room.Texts(), "弹幕：polled");
             Assert.True(Room.Client.isConnected);
+        }
+
+        [Fact]
+        public void ASecondClientJoinsARoomWhosePageNamesNoIdAndLeavesTheFirstAlone()
+        {
+            Room.Client.Stop();
+            Thread.Sleep(500);
+            lock (Room.Lines) Room.Lines.Clear();
+            var other = new DanmuClient2();
+            var lines = new List<DanmuInfo>();
+            other.AddDMLOG += d => { lock (lines) lines.Add(d); };
+            other.RPCHasChanged += c => { };
+            other.Add_Exception_Log += e => { };
+            other.Start("7777");
+            Wait.For(() => other.isConnected && other.RoomPeopleCount == 1);
+            Assert.Equal("7777", other.RoomID);
+            Wait.Standin("push", "room=7777&kind=chat&text=second&uid=5&uname=viewer");
+            Wait.For(() => { lock (lines) return lines.Any(l => l.logtext == "second"); });
+            other.Stop();
+            Assert.Empty(Room.Lines);
         }
 
         [Fact]

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>One DanmuClient2 for the whole run: its feed client is static, as in the Host.</summary>
+    /// <summary>One DanmuClient2 for the whole run, as in the Host.</summary>
     public static class Room
     {
         public static readonly DanmuClient2 Client = new DanmuClient2();

@@ -216,8 +216,10 @@ class Web(BaseHTTPRequestHandler):
             return self.answer({"code": 0, "msg": "", "data": {"room": lines, "admin": []}})
         room = path.strip("/")
         if room.isdigit():
-            page = "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>%s</title>\n<script>\nvar ROOMID = %s;\n</script>\n</head><body></body></html>"
-            return self.answer(page % (room, real_id(room)), ctype="text/html; charset=utf-8")
+            # A room the site does not know has a page whose head names no id.
+            script = "<script>\nvar ROOMID = %s;\n</script>\n" % real_id(room) if real_id(room) in ROOMS else ""
+            page = "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>%s</title>\n%s</head><body></body></html>"
+            return self.answer(page % (room, script), ctype="text/html; charset=utf-8")
         self.answer({"code": -404, "message": "not found"}, 404)
 
     def push(self, q):

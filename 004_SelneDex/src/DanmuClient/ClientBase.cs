@@ -150,9 +150,9 @@ namespace DanmuClient
 		//开启保持连接
 		protected void StartHeartbeat()
 		{
-			// Only the first call creates the timer and attaches the handler, and it does not
-			// start it. A later call stops a running timer and starts it again, so the 20-second
-			// wait begins anew.
+			// Only the first call creates the timer and attaches the handler, and starts it. A
+			// later call stops a running timer and starts it again, so the 20-second wait begins
+			// anew.
 			try
 			{
 				//检查心跳计时器是否为空，进行初始化
@@ -163,6 +163,7 @@ namespace DanmuClient
 					// The handler is attached only once, because this branch runs only while the
 					// timer is null.
 					heartbeatTimer.Elapsed += HeartbeatTimer_Elapsed;
+					heartbeatTimer.Start();
 				}
 				else
 				{

@@ -340,6 +340,7 @@ internal abstract class LiveClientBase
 				// 20000.0 ms is 20 seconds.
 				heartbeatTimer = new global::System.Timers.Timer(20000.0);
 				heartbeatTimer.Elapsed += OnHeartbeatElapsed;
+				heartbeatTimer.Start();
 				return;
 			}
 			// Locking on the timer makes concurrent restarts from different threads run one at a

@@ -54,7 +54,8 @@ namespace DanmuConnection
                 lock (tcpClient)
                 {
                     // Each attempt gets a new TcpClient, because a socket that has failed or
-                    // closed cannot connect again.
+                    // closed cannot connect again; the old one is closed.
+                    tcpClient.Close();
                     tcpClient = new TcpClient();
                     if (timeout > 0)
                         tcpClient.ReceiveTimeout = timeout;
@@ -123,13 +124,16 @@ namespace DanmuConnection
                     int i = stream.EndRead(result);
                     if (i > 0)
                     {
-                        // The filled array goes to the receivers and a new one is allocated, so
+                        // The i bytes read go to the receivers and a new array is allocated, so
                         // the next read never overwrites data already handed out.
-                        RaiseDataReceived(buffer);
+                        byte[] data = new byte[i];
+                        Array.Copy(buffer, data, i);
+                        RaiseDataReceived(data);
                         buffer = new byte[buffer.Length];
                         stream.BeginRead(buffer, 0, buffer.Length, OnRead, stream);
                     }
-                    else if (i < 0)
+                    // A zero-byte read means the peer closed the connection.
+                    else
                         throw new SocketException();
                 }
                 else
@@ -153,7 +157,8 @@ namespace DanmuConnection
             catch (IOException ex)
             {
                 RaiseErrorMessage(ErrorMsg.ClientDrop);
-                RestartConnection();
+                if (reconnectEnabled)
+                    RestartConnection();
                 RaiseException(ex);
             }
             catch (Exception ex)

@@ -52,7 +52,8 @@ namespace Danmu.Client
 					lock (client)
 					{
 						// A fresh TcpClient is needed for every attempt because a closed TcpClient
-						// cannot connect again.
+						// cannot connect again; the old one is closed.
+						client.Close();
 						this.tcpClient = new TcpClient();
 						bool flag4 = timeout > 0;
 						if (flag4)
@@ -130,9 +131,10 @@ namespace Danmu.Client
 					bool flag2 = num > 0;
 					if (flag2)
 					{
-						// The whole buffer is passed, not just the first num bytes, so bytes past
-						// num are left zero or hold stale data.
-						this.OnDataReceived(this.buffer);
+						// Only the num bytes read are passed on.
+						byte[] data = new byte[num];
+						Array.Copy(this.buffer, data, num);
+						this.OnDataReceived(data);
 						// A new buffer is given to each read, so the array just passed to
 						// OnDataReceived is never overwritten by the next read.
 						this.buffer = new byte[this.buffer.Length];
@@ -165,7 +167,11 @@ namespace Danmu.Client
 			catch (IOException ex2)
 			{
 				this.OnError(ErrorMsg.ClientDrop);
-				this.ReconnectAfterDrop();
+				bool shouldReconnect = this.autoReconnect;
+				if (shouldReconnect)
+				{
+					this.ReconnectAfterDrop();
+				}
 				this.OnExceptionRaised(ex2);
 			}
 			catch (Exception ex3)

@@ -115,11 +115,11 @@ namespace Danmu.Fallback
 		}
 
 		/// <summary>
-		/// Connects to a fixed address and port 443, but tcpClient is never assigned in this class,
-		/// so the call fails.
+		/// Connects to a fixed address and port 443.
 		/// </summary>
 		public void Start(string code)
 		{
+			this.tcpClient = new TcpClient();
 			this.tcpClient.Connect("203.0.113.20", 443);
 		}
 

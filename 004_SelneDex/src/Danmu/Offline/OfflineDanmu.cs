@@ -123,11 +123,11 @@ namespace Danmu.Offline
 		}
 
 		/// <summary>
-		/// tcpClient is never assigned in this class, so this call fails before it reaches the
-		/// throw below. If it did connect, the exception would still always follow.
+		/// Connects to the fixed host and port; the exception below always follows.
 		/// </summary>
 		public void Start(string code)
 		{
+			this.tcpClient = new TcpClient();
 			this.tcpClient.Connect(this.host, this.port);
 			throw new NotImplementedException();
 		}

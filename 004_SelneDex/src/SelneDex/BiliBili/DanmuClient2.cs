@@ -51,7 +51,7 @@ namespace SelneDex.BiliBili {
 
         private bool pollingActive;
 
-        private static ClientBase client;
+        private ClientBase client;
 
         public bool isConnected;
 
@@ -232,6 +232,7 @@ namespace SelneDex.BiliBili {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public DanmuClient2() {
+            client = new TcpDanmuClient();
             maxListSize = 30000;
             lastPollJson = "";
             dmLog = LogManager.GetLogger("dmlog");
@@ -395,8 +396,7 @@ namespace SelneDex.BiliBili {
             // This replaces the 30000 set above, so the cap in effect is 300.
             maxListSize = 300;
             checkTimer.Elapsed += new ElapsedEventHandler(OnCheckTimerElapsed);
-            // client is static, so each instance adds its own handlers to the one shared
-            // connection and receives every event from it.
+            // Each instance has its own client, so it hears only its own connection.
             client.Connected += new ClientBase.ConnectedHandler(OnConnected);
             client.Error += new ClientBase.ErrorHandler(OnError);
             client.DataReceived += new ClientBase.DataHandler(OnDataReceived);
@@ -479,17 +479,21 @@ namespace SelneDex.BiliBili {
                 lastPollJson = FetchMessages();
                 DanmuInfo[] array = parse(lastPollJson);
                 if (array != null) {
-                    // At exactly maxListSize the list is emptied rather than trimmed. The
-                    // duplicate check below then forgets everything seen, so the next poll can log
-                    // again any message still inside parse's 10-second window.
-                    if (DanmuList.Count == maxListSize) {
-                        DanmuList.Clear();
-                    }
-                    DanmuInfo[] array2 = array;
-                    foreach (DanmuInfo item in array2) {
-                        if (DanmuList.Find((DanmuInfo s) => s.datetime == item.datetime && s.logtext == item.logtext) == null) {
-                            DanmuList.Add(item);
-                            addDmLogHandler(item);
+                    // Packets are parsed on their own threads and log through AddNewLog, which
+                    // takes the same lock.
+                    lock (DanmuList) {
+                        // Once the list reaches maxListSize it is emptied rather than trimmed. The
+                        // duplicate check below then forgets everything seen, so the next poll can
+                        // log again any message still inside parse's 10-second window.
+                        if (DanmuList.Count >= maxListSize) {
+                            DanmuList.Clear();
+                        }
+                        DanmuInfo[] array2 = array;
+                        foreach (DanmuInfo item in array2) {
+                            if (DanmuList.Find((DanmuInfo s) => s.datetime == item.datetime && s.logtext == item.logtext) == null) {
+                                DanmuList.Add(item);
+                                addDmLogHandler(item);
+                            }
                         }
                     }
                 }
@@ -521,7 +525,9 @@ namespace SelneDex.BiliBili {
             if (di.datetime == null || di.datetime == "未记录") {
                 di.datetime = DateTime.Now.ToString();
             }
-            DanmuList.Add(di);
+            lock (DanmuList) {
+                DanmuList.Add(di);
+            }
             // Invoked without a null check, so an AddDMLOG subscriber must be attached before
             // Start, which logs through here.
             addDmLogHandler(di);
@@ -777,6 +783,8 @@ namespace SelneDex.BiliBili {
             string s = "{\"roomid\":" + roomid + ",\"uid\":" + empty + "}";
             list.AddRange(aSCIIEncoding.GetBytes(s));
             byte[] packet = list.ToArray();
+            // The header's length field is set to the packet's own length, whatever the id's.
+            packet[3] = (byte)packet.Length;
             client.Send(packet, 0, packet.Length);
             AddNewLog("连接房间成功...");
             return true;
@@ -800,14 +808,18 @@ namespace SelneDex.BiliBili {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string GetRealRoomId(string roomID) {
             string text = new NetHTTP().pub_doGET("http://live.bilibili.com/" + roomID, Encoding.Default);
-            // Only the page's head section is searched; a page without one leaves the given id
-            // unchanged.
+            // Only the page's head section is searched; a page without one, or without the id in
+            // it, leaves the given id unchanged.
             Regex regex = new Regex("<head(|/)(.|\\n)*?head>");
             if (regex.IsMatch(text)) {
                 text = regex.Match(text).Value;
                 try {
-                    text = Regex.Match(text, "ROOMID = (\\d{4,7})").Groups[1].Value;
-                    AddNewLog("获取到真实房间ID：" + text);
+                    Match match = Regex.Match(text, "ROOMID = (\\d{4,7})");
+                    text = roomID;
+                    if (match.Success) {
+                        text = match.Groups[1].Value;
+                        AddNewLog("获取到真实房间ID：" + text);
+                    }
                 } catch (Exception ex) {
                     dmLog.Info("匹配真实房间ID出错", ex);
                 }
@@ -930,13 +942,6 @@ namespace SelneDex.BiliBili {
                 }
             } catch (Exception) {
             }
-        }
-
-        /// <summary>
-        /// One client per process, created before any instance.
-        /// </summary>
-        static DanmuClient2() {
-            client = new TcpDanmuClient();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
