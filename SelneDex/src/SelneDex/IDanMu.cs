@@ -1,32 +1,48 @@
-using System.Collections.Generic;
+using log4net;
 using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
 
 namespace SelneDex
 {
+    /// <summary>
+    /// Every site's chat-feed client implements this shared contract.
+    /// </summary>
     public interface IDanMu
     {
-        /// <summary>
-        /// Every property has a public setter, so callers can change these values.
-        /// </summary>
+        // 属性
         bool InProcess { get; set; }
+
         bool forbidden_way2 { get; set; }
+
         int RoomPeopleCount { get; set; }
-        List<DanmuInfo> DanmuInfos { get; set; }
-        bool DebugMode { get; set; }
+
+        List<DanmuInfo> DanmuList { get; set; }
+
+        // 弹幕日志
+        ILog logger { get; set; }
+
+        // 房间ID
         string RoomID { get; set; }
+
+        // 方法
         void Start(string RoomName);
+
         void Stop();
-        /// <summary>
-        /// Room details come back as an untyped JObject, so field names go unchecked.
-        /// </summary>
+
         JObject GetRoomInfo();
+
         int GetRoomFans();
 
+        // 事件
         event Public.MyDelegate AddDMLOG;
-        event Public.PeopleCountHandler RPCHasChanged;
-        event Public.MyDeExceptionlegate AddExceptionLog;
-        event Public.MyDeExceptionlegate2 AddDMExcepitonLog;
-        event Public.MyDelegate2 AddPlatformGiftInfo;
-        void AddNewExceptionLog(System.Exception ex);
+        event Public.RoomPeopleChangedHandler RPCHasChanged;
+        event Public.MyDeExceptionlegate Add_Exception_Log;
+        /// <summary>
+        /// Only the text is required; the other fields default to system values, with admin, member
+        /// and vip all zero.
+        /// </summary>
+        void AddNewLog(string logtext, string uid = "system", string nickname = "系统消息", string datetime = "未记录", int admin = 0, int member = 0, int vip = 0,string bilibiliuid = "null");
+        void AddNewExceptionLog(Exception ex);
     }
 }
