@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 namespace Addons
 {
 	/// <summary>
@@ -37,12 +36,10 @@ namespace Addons
 		private int _quickstart;
 		public string filename
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _filename;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_filename = value;
@@ -50,12 +47,10 @@ namespace Addons
 		}
 		public string name
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _name;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_name = value;
@@ -63,12 +58,10 @@ namespace Addons
 		}
 		public string version
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _version;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_version = value;
@@ -76,12 +69,10 @@ namespace Addons
 		}
 		public string description
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _description;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_description = value;
@@ -89,12 +80,10 @@ namespace Addons
 		}
 		public string _namespace
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return __namespace;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				__namespace = value;
@@ -102,12 +91,10 @@ namespace Addons
 		}
 		public string author
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _author;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_author = value;
@@ -115,12 +102,10 @@ namespace Addons
 		}
 		public Assembly addon
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _addon;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_addon = value;
@@ -128,12 +113,10 @@ namespace Addons
 		}
 		public object Instance
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _Instance;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_Instance = value;
@@ -141,12 +124,10 @@ namespace Addons
 		}
 		public Type _type
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return __type;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				__type = value;
@@ -154,12 +135,10 @@ namespace Addons
 		}
 		public bool enable
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _enable;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_enable = value;
@@ -167,12 +146,10 @@ namespace Addons
 		}
 		public string enable_str
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _enable_str;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_enable_str = value;
@@ -180,12 +157,10 @@ namespace Addons
 		}
 		public bool can_admin
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _can_admin;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_can_admin = value;
@@ -193,12 +168,10 @@ namespace Addons
 		}
 		public bool have_ico
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _have_ico;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_have_ico = value;
@@ -206,12 +179,10 @@ namespace Addons
 		}
 		public string icon_filename
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _icon_filename;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_icon_filename = value;
@@ -219,22 +190,18 @@ namespace Addons
 		}
 		public int quickstart
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _quickstart;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				_quickstart = value;
 			}
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public addonitem()
 		{
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public addonitem(Controller self)
 			: this()
 		{
@@ -242,7 +209,6 @@ namespace Addons
 			// constructor.
 			con = self;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void getmsg(object sender, EventArgs e)
 		{
 			// Messages arriving while the plug-in is disabled are dropped here, not queued;

@@ -2,11 +2,9 @@ namespace AssemblyResolution
 {
     using System;
     using System.Collections;
-    using System.Runtime.CompilerServices;
 
     internal partial class AssemblyResolver
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RegisterAssemblyResolver()
         {
             // Subscribing twice would run the handler twice for each failed load, so the handler
@@ -19,7 +17,6 @@ namespace AssemblyResolution
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetShortAssemblyName(string assemblyName)
         {
             string shortName = assemblyName.Trim();
@@ -31,7 +28,6 @@ namespace AssemblyResolution
             return shortName;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public AssemblyResolver()
         {
         }

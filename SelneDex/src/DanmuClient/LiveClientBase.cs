@@ -7,7 +7,6 @@ using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using IntPtr = System.IntPtr;
-using System.Runtime.CompilerServices;
 using System.Security.Permissions;
 using aTTPM895ck6fWf0IsM;
 namespace DanmuClient;
@@ -73,7 +72,6 @@ internal abstract class LiveClientBase
 
 	public event ConnectedHandler Connected
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			// Lock-free subscribe. Build the combined delegate from a snapshot and publish it only
@@ -90,7 +88,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			ConnectedHandler current = connectedHandler;
@@ -110,7 +107,6 @@ internal abstract class LiveClientBase
 	/// field is null and the call throws NullReferenceException. The same holds for every Raise
 	/// method here.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseConnected()
 	{
 		connectedHandler();
@@ -118,7 +114,6 @@ internal abstract class LiveClientBase
 
 	public event ErrorMessageHandler ErrorOccurred
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			ErrorMessageHandler current = errorMessageHandler;
@@ -131,7 +126,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			ErrorMessageHandler current = errorMessageHandler;
@@ -146,7 +140,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseErrorMessage(SelneDex.ErrorMsg e)
 	{
 		errorMessageHandler(e);
@@ -154,7 +147,6 @@ internal abstract class LiveClientBase
 
 	public event ClosedHandler Closed
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			ClosedHandler current = closedHandler;
@@ -167,7 +159,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			ClosedHandler current = closedHandler;
@@ -182,7 +173,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseClosed()
 	{
 		closedHandler();
@@ -190,7 +180,6 @@ internal abstract class LiveClientBase
 
 	public event DataHandler DataReceived
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			DataHandler current = dataHandler;
@@ -203,7 +192,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			DataHandler current = dataHandler;
@@ -218,7 +206,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseDataReceived(byte[] e)
 	{
 		dataHandler(e);
@@ -226,7 +213,6 @@ internal abstract class LiveClientBase
 
 	public event ExceptionHandler ExceptionOccurred
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			ExceptionHandler current = exceptionHandler;
@@ -239,7 +225,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			ExceptionHandler current = exceptionHandler;
@@ -254,7 +239,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseException(Exception e)
 	{
 		exceptionHandler(e);
@@ -262,7 +246,6 @@ internal abstract class LiveClientBase
 
 	public event TimeoutHandler Timeout
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		add
 		{
 			TimeoutHandler current = timeoutHandler;
@@ -275,7 +258,6 @@ internal abstract class LiveClientBase
 			}
 			while ((object)current != previous);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		remove
 		{
 			TimeoutHandler current = timeoutHandler;
@@ -290,7 +272,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void RaiseTimeout()
 	{
 		timeoutHandler();
@@ -299,13 +280,11 @@ internal abstract class LiveClientBase
 	/// <summary>
 	/// Stored as given, with no range check. The base class itself never changes it.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	public int RetryCount()
 	{
 		return retryCount;
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void SetRetryCount(int e)
 	{
 		retryCount = e;
@@ -330,7 +309,6 @@ internal abstract class LiveClientBase
 	/// <summary>
 	/// Resets the watchdog. Callers invoke this on activity to push the reconnect deadline back.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void StartHeartbeat()
 	{
 		try
@@ -362,7 +340,6 @@ internal abstract class LiveClientBase
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected void StopHeartbeat()
 	{
 		if (heartbeatTimer != null)
@@ -375,7 +352,6 @@ internal abstract class LiveClientBase
 	/// Runs on a thread-pool thread, not the caller's, because the timer has no
 	/// SynchronizingObject. Reconnect can therefore run alongside other socket work.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnHeartbeatElapsed(object e, global::System.Timers.ElapsedEventArgs o)
 	{
 		if (reconnectEnabled)
@@ -387,7 +363,6 @@ internal abstract class LiveClientBase
 		heartbeatTimer.Enabled = false;
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected LiveClientBase()
 	{
 	}

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.IO;
 using aTTPM895ck6fWf0IsM;
-using System.Runtime.CompilerServices;
 
 namespace DanmuConnection
 {
@@ -21,7 +20,6 @@ namespace DanmuConnection
         byte[] buffer;
         int receiveTimeout;
         bool reconnectPending;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TcpDanmuConnection()
         {
             buffer = new byte[4096];
@@ -32,7 +30,6 @@ namespace DanmuConnection
             X2QFclJxI(0);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Connect(IPAddress address, int port, bool reconnect, ClientProvider provider, int timeout = -1)
         {
             try
@@ -71,7 +68,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void OnConnected(IAsyncResult result)
         {
             try
@@ -114,7 +110,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void OnRead(IAsyncResult result)
         {
             try
@@ -171,7 +166,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void TryReconnect(bool force = false)
         {
             // force counts only when a stream exists; otherwise the reconnect setting alone
@@ -182,7 +176,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Close(bool stopReconnect = false)
         {
             try
@@ -214,7 +207,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Reconnect()
         {
             try
@@ -236,7 +228,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void RestartConnection()
         {
             if (tcpClient != null)
@@ -256,7 +247,6 @@ namespace DanmuConnection
                 Connect(remoteAddress, remotePort, reconnectEnabled, options);
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void SendText(string text)
         {
             try
@@ -271,7 +261,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void SendBytes(byte[] data, int offset, int count)
         {
             try
@@ -287,7 +276,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void OnWritten(IAsyncResult result)
         {
             try
@@ -302,7 +290,6 @@ namespace DanmuConnection
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override LiveClientBase ERR9qfJKu2(int timeout)
         {
             receiveTimeout = timeout;

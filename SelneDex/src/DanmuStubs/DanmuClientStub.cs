@@ -7,7 +7,6 @@ using SelneDex;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using dmTFmcOd1obbRXeyLM;
-using System.Runtime.CompilerServices;
 
 namespace DanmuStubs
 {
@@ -33,11 +32,11 @@ namespace DanmuStubs
         /// These properties are plain field wrappers with no checks; null or negative values are
         /// stored as given.
         /// </summary>
-        public bool forbidden_way2 { [MethodImpl(MethodImplOptions.NoInlining)] get => forbiddenWay2; [MethodImpl(MethodImplOptions.NoInlining)] set => forbiddenWay2 = value; }
-        public bool InProcess { [MethodImpl(MethodImplOptions.NoInlining)] get => inProcess; [MethodImpl(MethodImplOptions.NoInlining)] set => inProcess = value; }
-        public string RoomID { [MethodImpl(MethodImplOptions.NoInlining)] get => roomId; [MethodImpl(MethodImplOptions.NoInlining)] set => roomId = value; }
-        public int RoomPeopleCount { [MethodImpl(MethodImplOptions.NoInlining)] get => roomPeopleCount; [MethodImpl(MethodImplOptions.NoInlining)] set => roomPeopleCount = value; }
-        public List<DanmuInfo> DanmuInfos { [MethodImpl(MethodImplOptions.NoInlining)] get => danmuInfos; [MethodImpl(MethodImplOptions.NoInlining)] set => danmuInfos = value; }
+        public bool forbidden_way2 { get => forbiddenWay2; set => forbiddenWay2 = value; }
+        public bool InProcess { get => inProcess; set => inProcess = value; }
+        public string RoomID { get => roomId; set => roomId = value; }
+        public int RoomPeopleCount { get => roomPeopleCount; set => roomPeopleCount = value; }
+        public List<DanmuInfo> DanmuInfos { get => danmuInfos; set => danmuInfos = value; }
 
         /// <summary>
         /// Lock-free add. The code reads the current delegate and builds a new combined one, since
@@ -47,7 +46,6 @@ namespace DanmuStubs
         /// </summary>
         public event Public.MyDelegate AddDMLOG
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 Public.MyDelegate myDelegate = this.addDmLog;
@@ -65,7 +63,6 @@ namespace DanmuStubs
             // Delegate.Remove takes out the last occurrence of the handler. Removing a handler
             // that was never added leaves the field unchanged, and removing the only one sets it
             // to null.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 Public.MyDelegate myDelegate = this.addDmLog;
@@ -85,7 +82,6 @@ namespace DanmuStubs
         /// </summary>
         public event Public.PeopleCountHandler RPCHasChanged
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 Public.PeopleCountHandler handler = this.peopleCountChanged;
@@ -98,7 +94,6 @@ namespace DanmuStubs
                 }
                 while (handler != handler2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 Public.PeopleCountHandler handler = this.peopleCountChanged;
@@ -118,7 +113,6 @@ namespace DanmuStubs
         /// </summary>
         public event Public.MyDeExceptionlegate AddExceptionLog
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 Public.MyDeExceptionlegate myDeExceptionlegate = this.addExceptionLog;
@@ -131,7 +125,6 @@ namespace DanmuStubs
                 }
                 while (myDeExceptionlegate != myDeExceptionlegate2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 Public.MyDeExceptionlegate myDeExceptionlegate = this.addExceptionLog;
@@ -151,7 +144,6 @@ namespace DanmuStubs
         /// </summary>
         public event Public.MyDelegate2 AddPlatformGiftInfo
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 Public.MyDelegate2 myDelegate = this.addPlatformGiftInfo;
@@ -164,7 +156,6 @@ namespace DanmuStubs
                 }
                 while (myDelegate != myDelegate2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 Public.MyDelegate2 myDelegate = this.addPlatformGiftInfo;
@@ -185,7 +176,6 @@ namespace DanmuStubs
         /// </summary>
         public event Public.MyDeExceptionlegate2 AddDMExcepitonLog
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 Public.MyDeExceptionlegate2 myDeExceptionlegate = this.addDmExceptionLog;
@@ -198,7 +188,6 @@ namespace DanmuStubs
                 }
                 while (myDeExceptionlegate != myDeExceptionlegate2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 Public.MyDeExceptionlegate2 myDeExceptionlegate = this.addDmExceptionLog;
@@ -213,7 +202,6 @@ namespace DanmuStubs
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start(string room)
         {
             // Connect blocks the calling thread until the connection is made or fails, and any

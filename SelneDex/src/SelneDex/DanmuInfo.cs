@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace SelneDex;
 
@@ -35,12 +34,10 @@ public partial class DanmuInfo
 
 	public string logtext
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return logText;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			logText = value;
@@ -54,12 +51,10 @@ public partial class DanmuInfo
 	[Obsolete]
 	public string uid
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return userId;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			userId = value;
@@ -68,12 +63,10 @@ public partial class DanmuInfo
 
 	public string bilibiliuid
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return bilibiliUid;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			bilibiliUid = value;
@@ -82,12 +75,10 @@ public partial class DanmuInfo
 
 	public string nickname
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return nickName;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			nickName = value;
@@ -96,12 +87,10 @@ public partial class DanmuInfo
 
 	public string datetime
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return dateTime;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			dateTime = value;
@@ -113,12 +102,10 @@ public partial class DanmuInfo
 	/// </summary>
 	public int admin
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return adminFlag;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			adminFlag = value;
@@ -127,12 +114,10 @@ public partial class DanmuInfo
 
 	public int member
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return memberFlag;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			memberFlag = value;
@@ -141,12 +126,10 @@ public partial class DanmuInfo
 
 	public int vip
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return vipFlag;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			vipFlag = value;
@@ -155,12 +138,10 @@ public partial class DanmuInfo
 
 	public string roomid
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return roomId;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			roomId = value;
@@ -169,12 +150,10 @@ public partial class DanmuInfo
 
 	public string extra_info
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return extraInfo;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			extraInfo = value;
@@ -183,19 +162,16 @@ public partial class DanmuInfo
 
 	public string type
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return messageType;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			messageType = value;
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	public DanmuInfo()
 	{
 	}

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace SelneDex;
 
@@ -18,12 +17,10 @@ public class PlatformGiftInfo
 
 	public string logtext
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return logText;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			logText = value;
@@ -32,12 +29,10 @@ public class PlatformGiftInfo
 
 	public string url
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return giftUrl;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			giftUrl = value;
@@ -46,19 +41,16 @@ public class PlatformGiftInfo
 
 	public string real_roomid
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
 			return realRoomId;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		set
 		{
 			realRoomId = value;
 		}
 	}
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	public PlatformGiftInfo()
 	{
 	}

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
-using System.Runtime.CompilerServices;
 
 namespace SelneDex;
 
@@ -32,7 +31,6 @@ public partial class Public
 	[Serializable]
 	public delegate void PeopleCountHandler(int RPC);
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
 	public Public()
 	{
 	}

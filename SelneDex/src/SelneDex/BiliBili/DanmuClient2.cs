@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -82,51 +81,42 @@ namespace SelneDex.BiliBili {
         private byte[] receiveBuffer;
 
         public string RoomID {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return roomId;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 roomId = value;
             }
         }
 
         public int RoomPeopleCount {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return roomPeopleCount;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 roomPeopleCount = value;
             }
         }
 
         public List<DanmuInfo> DanmuList {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return danmuList;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 danmuList = value;
             }
         }
 
         public bool InProcess {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return inProcess;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 inProcess = value;
             }
         }
 
         public event MyDelegate AddDMLOG {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add {
                 MyDelegate myDelegate = addDmLogHandler;
                 MyDelegate myDelegate2;
@@ -140,7 +130,6 @@ namespace SelneDex.BiliBili {
                 }
                 while (myDelegate != myDelegate2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove {
                 MyDelegate myDelegate = addDmLogHandler;
                 MyDelegate myDelegate2;
@@ -155,7 +144,6 @@ namespace SelneDex.BiliBili {
         }
 
         public event RoomPeopleChangedHandler RPCHasChanged {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add {
                 RoomPeopleChangedHandler rPCC = peopleChangedHandler;
                 RoomPeopleChangedHandler rPCC2;
@@ -167,7 +155,6 @@ namespace SelneDex.BiliBili {
                 }
                 while (rPCC != rPCC2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove {
                 RoomPeopleChangedHandler rPCC = peopleChangedHandler;
                 RoomPeopleChangedHandler rPCC2;
@@ -182,7 +169,6 @@ namespace SelneDex.BiliBili {
         }
 
         public event MyDeExceptionlegate Add_Exception_Log {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add {
                 MyDeExceptionlegate myDeExceptionlegate = exceptionLogHandler;
                 MyDeExceptionlegate myDeExceptionlegate2;
@@ -194,7 +180,6 @@ namespace SelneDex.BiliBili {
                 }
                 while (myDeExceptionlegate != myDeExceptionlegate2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove {
                 MyDeExceptionlegate myDeExceptionlegate = exceptionLogHandler;
                 MyDeExceptionlegate myDeExceptionlegate2;
@@ -209,28 +194,23 @@ namespace SelneDex.BiliBili {
         }
 
         public bool forbidden_way2 {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return forbiddenWay2;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 forbiddenWay2 = value;
             }
         }
 
         public ILog logger {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get {
                 return externalLogger;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set {
                 externalLogger = value;
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DanmuClient2() {
             client = new TcpDanmuClient();
             maxListSize = 30000;
@@ -412,14 +392,12 @@ namespace SelneDex.BiliBili {
             RoomPeopleCount = -1;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ReconnectClient() {
             if (client != null) {
                 client.Reconnect();
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start(string RoomName) {
             // Trimmed because the length decides both the endpoint and the join header.
             RoomID = RoomName.Trim();
@@ -427,7 +405,6 @@ namespace SelneDex.BiliBili {
             InProcess = true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Stop() {
             // Cleared before the abort so PollLoop's own loop condition also ends it.
             InProcess = false;
@@ -437,7 +414,6 @@ namespace SelneDex.BiliBili {
             clientStop();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public JObject GetRoomInfo() {
             string value = "";
             try {
@@ -452,7 +428,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetRoomFans() {
             // -1 means not running. 0 comes back when the request or parsing fails or FANS_COUNT
             // is not a number.
@@ -471,7 +446,6 @@ namespace SelneDex.BiliBili {
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void PollLoop() {
             while (InProcess) {
                 // Polling yields no viewer count, so the count stays at -1 while this loop runs.
@@ -502,7 +476,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddNewLog(string logtext, string uid = "system", string nickname = "系统消息", string datetime = "未记录", int admin = 0, int member = 0, int vip = 0, string bilibiliuid = "null") {
             DanmuInfo item = new DanmuInfo {
                 logtext = logtext,
@@ -518,7 +491,6 @@ namespace SelneDex.BiliBili {
             AddNewLog(item);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddNewLog(DanmuInfo di) {
             // Both null and the placeholder default from the other overload are replaced with the
             // local time.
@@ -533,14 +505,12 @@ namespace SelneDex.BiliBili {
             addDmLogHandler(di);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddNewExceptionLog(Exception ex) {
             // Needs an Add_Exception_Log subscriber as well. OnException wraps this call, so a
             // missing subscriber is ignored on that path.
             exceptionLogHandler(ex);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string FetchMessages() {
             string result = "";
             try {
@@ -550,7 +520,6 @@ namespace SelneDex.BiliBili {
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DanmuInfo[] parse(string psjson) {
             List<DanmuInfo> list = new List<DanmuInfo>();
             try {
@@ -581,7 +550,6 @@ namespace SelneDex.BiliBili {
             return list.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void StartFallbackEngine() {
             // Any running poll thread is aborted first, so at most one PollLoop runs per instance.
             if (pollThread != null) {
@@ -599,7 +567,6 @@ namespace SelneDex.BiliBili {
             peopleChangedHandler(RoomPeopleCount);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void StopFallbackEngine() {
             // Acts only when StartFallbackEngine got as far as starting a thread.
             if (pollingActive) {
@@ -610,14 +577,12 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnDisconnected() {
             isConnected = false;
             PeriodicStreamWriter.GetInstance().StopSending();
             AddNewLog("连接已断开");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnDataReceived(byte[] e) {
             if (!initialized) {
                 actInit();
@@ -628,7 +593,6 @@ namespace SelneDex.BiliBili {
             thread.Start(e);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnError(ErrorMsg e) {
             isConnected = false;
             PeriodicStreamWriter.GetInstance().StopSending();
@@ -643,7 +607,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnConnected() {
             // Cleared so that the first packet on the new connection makes actInit send the
             // heartbeat again.
@@ -662,7 +625,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnException(Exception e) {
             try {
                 exceptionLogHandler(e);
@@ -670,12 +632,10 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnClosed() {
             AddNewLog("正在重新连接...");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ConnectToServer() {
             // A no-op while connected; Start then only updates RoomID and InProcess.
             if (isConnected) {
@@ -694,7 +654,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ResolveRealRoomId() {
             // Makes a blocking HTTP request on the connect callback, before the join packet goes
             // out.
@@ -704,7 +663,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private IPEndPoint ResolveEndPoint(IPEndPoint e, int o = 788) {
             try {
                 IPHostEntry hostEntry = Dns.GetHostEntry("livecmt-2.bilibili.com");
@@ -724,7 +682,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCheckTimerElapsed(object e, ElapsedEventArgs o) {
             // A count still at -1 after the interval is taken as a failed join.
             if (RoomPeopleCount == -1) {
@@ -734,7 +691,6 @@ namespace SelneDex.BiliBili {
             checkTimer.Stop();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void clientStop() {
             PeriodicStreamWriter.GetInstance().StopSending();
             checkTimer.Stop();
@@ -742,7 +698,6 @@ namespace SelneDex.BiliBili {
             client.Disconnect(true);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IamHere(string roomid) {
             ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
             string empty = string.Empty;
@@ -790,7 +745,6 @@ namespace SelneDex.BiliBili {
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void actInit() {
             try {
                 // One heartbeat goes out at once; the writer then repeats the same packet with the
@@ -805,7 +759,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string GetRealRoomId(string roomID) {
             string text = new NetHTTP().pub_doGET("http://live.bilibili.com/" + roomID, Encoding.Default);
             // Only the page's head section is searched; a page without one, or without the id in
@@ -829,7 +782,6 @@ namespace SelneDex.BiliBili {
             return text;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdatePeopleCount(byte[] data) {
             try {
                 // Only a packet whose fourth byte is 0x14 (BitConverter prints it as "14") updates
@@ -852,7 +804,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void exqJson(object ex_data) {
             byte[] array = (byte[])ex_data;
             UpdatePeopleCount(array);
@@ -877,7 +828,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ParseMessage(string text) {
             try {
                 // Dispatch depends on the object's first key: only text beginning {"info" or
@@ -944,7 +894,6 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string ExtractJson(byte[] data) {
             UTF8Encoding uTF8Encoding = new UTF8Encoding();
             string text = "";

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using dmTFmcOd1obbRXeyLM;
 
@@ -9,7 +8,6 @@ namespace SelneDex.Util
 {
     public class FRModelForBilibili
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         //依据这段数据反序列化得到实际的弹幕信息
         public string[] Parse(string ppsv, int errorPointer)                            //传入弹幕信息与错误数
         {
@@ -26,7 +24,6 @@ namespace SelneDex.Util
         }
 
         #region 数组转换
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static string[] ParseArray(string ppsv, int errorPointer)
         {
             var result = new[] { ResourceStrings.qxPIIU9vrg(32) };                           //初始化result
@@ -48,7 +45,6 @@ namespace SelneDex.Util
         #endregion
 
         #region JSON解析
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static string[] ParseJson(string ppsv, int errorPointer)
         {
             var result = new[] { ResourceStrings.qxPIIU9vrg(32) };

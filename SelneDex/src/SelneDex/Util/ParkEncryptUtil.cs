@@ -1,13 +1,11 @@
 using System.Linq;
 using System.Text;
-using System.Runtime.CompilerServices;
 
 namespace SelneDex.Util
 {
     public class ParkEncryptUtil
     {
         static char[] digitTable;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static ParkEncryptUtil()
         {
             digitTable = new[] { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K' };
@@ -16,7 +14,6 @@ namespace SelneDex.Util
         /// <summary>
         /// 加密
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string encrypt(string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
