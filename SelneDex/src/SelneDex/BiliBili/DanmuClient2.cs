@@ -54,9 +54,9 @@ namespace SelneDex.BiliBili {
 
         public bool isConnected;
 
-        private IPEndPoint defaultEndPoint1;
+        private IPEndPoint defaultShortRoomEndPoint;
 
-        private IPEndPoint defaultEndPoint2;
+        private IPEndPoint defaultLongRoomEndPoint;
 
         private byte[] heartbeatPacket;
 
@@ -124,8 +124,7 @@ namespace SelneDex.BiliBili {
                 // swap, so concurrent subscribe and unsubscribe calls are not lost.
                 do {
                     myDelegate2 = myDelegate;
-                    MyDelegate value2 = (MyDelegate)(object)
-                        Delegate.Combine(myDelegate2, value);
+                    MyDelegate value2 = (MyDelegate)Delegate.Combine(myDelegate2, value);
                     myDelegate = Interlocked.CompareExchange(ref addDmLogHandler, value2, myDelegate2);
                 }
                 while (myDelegate != myDelegate2);
@@ -135,8 +134,7 @@ namespace SelneDex.BiliBili {
                 MyDelegate myDelegate2;
                 do {
                     myDelegate2 = myDelegate;
-                    MyDelegate value2 = (MyDelegate)(object)
-                        Delegate.Remove(myDelegate2, value);
+                    MyDelegate value2 = (MyDelegate)Delegate.Remove(myDelegate2, value);
                     myDelegate = Interlocked.CompareExchange(ref addDmLogHandler, value2, myDelegate2);
                 }
                 while (myDelegate != myDelegate2);
@@ -145,26 +143,24 @@ namespace SelneDex.BiliBili {
 
         public event RoomPeopleChangedHandler RPCHasChanged {
             add {
-                RoomPeopleChangedHandler rPCC = peopleChangedHandler;
-                RoomPeopleChangedHandler rPCC2;
+                RoomPeopleChangedHandler roomPeopleChangedHandler = peopleChangedHandler;
+                RoomPeopleChangedHandler roomPeopleChangedHandler2;
                 do {
-                    rPCC2 = rPCC;
-                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)(object)
-                        Delegate.Combine(rPCC2, value);
-                    rPCC = Interlocked.CompareExchange(ref peopleChangedHandler, value2, rPCC2);
+                    roomPeopleChangedHandler2 = roomPeopleChangedHandler;
+                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)Delegate.Combine(roomPeopleChangedHandler2, value);
+                    roomPeopleChangedHandler = Interlocked.CompareExchange(ref peopleChangedHandler, value2, roomPeopleChangedHandler2);
                 }
-                while (rPCC != rPCC2);
+                while (roomPeopleChangedHandler != roomPeopleChangedHandler2);
             }
             remove {
-                RoomPeopleChangedHandler rPCC = peopleChangedHandler;
-                RoomPeopleChangedHandler rPCC2;
+                RoomPeopleChangedHandler roomPeopleChangedHandler = peopleChangedHandler;
+                RoomPeopleChangedHandler roomPeopleChangedHandler2;
                 do {
-                    rPCC2 = rPCC;
-                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)(object)
-                        Delegate.Remove(rPCC2, value);
-                    rPCC = Interlocked.CompareExchange(ref peopleChangedHandler, value2, rPCC2);
+                    roomPeopleChangedHandler2 = roomPeopleChangedHandler;
+                    RoomPeopleChangedHandler value2 = (RoomPeopleChangedHandler)Delegate.Remove(roomPeopleChangedHandler2, value);
+                    roomPeopleChangedHandler = Interlocked.CompareExchange(ref peopleChangedHandler, value2, roomPeopleChangedHandler2);
                 }
-                while (rPCC != rPCC2);
+                while (roomPeopleChangedHandler != roomPeopleChangedHandler2);
             }
         }
 
@@ -174,8 +170,7 @@ namespace SelneDex.BiliBili {
                 MyDeExceptionlegate myDeExceptionlegate2;
                 do {
                     myDeExceptionlegate2 = myDeExceptionlegate;
-                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)(object)
-                        Delegate.Combine(myDeExceptionlegate2, value);
+                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)Delegate.Combine(myDeExceptionlegate2, value);
                     myDeExceptionlegate = Interlocked.CompareExchange(ref exceptionLogHandler, value2, myDeExceptionlegate2);
                 }
                 while (myDeExceptionlegate != myDeExceptionlegate2);
@@ -185,8 +180,7 @@ namespace SelneDex.BiliBili {
                 MyDeExceptionlegate myDeExceptionlegate2;
                 do {
                     myDeExceptionlegate2 = myDeExceptionlegate;
-                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)(object)
-                        Delegate.Remove(myDeExceptionlegate2, value);
+                    MyDeExceptionlegate value2 = (MyDeExceptionlegate)Delegate.Remove(myDeExceptionlegate2, value);
                     myDeExceptionlegate = Interlocked.CompareExchange(ref exceptionLogHandler, value2, myDeExceptionlegate2);
                 }
                 while (myDeExceptionlegate != myDeExceptionlegate2);
@@ -216,8 +210,8 @@ namespace SelneDex.BiliBili {
             maxListSize = 30000;
             lastPollJson = "";
             dmLog = LogManager.GetLogger("dmlog");
-            defaultEndPoint1 = new IPEndPoint(IPAddress.Parse("113.113.80.14"), 788);
-            defaultEndPoint2 = new IPEndPoint(IPAddress.Parse("58.220.29.83"), 788);
+            defaultShortRoomEndPoint = new IPEndPoint(IPAddress.Parse("113.113.80.14"), 788);
+            defaultLongRoomEndPoint = new IPEndPoint(IPAddress.Parse("58.220.29.83"), 788);
             heartbeatPacket = new byte[16]
             {
             0,
@@ -386,8 +380,8 @@ namespace SelneDex.BiliBili {
             // Both fields come from the same host lookups, so when DNS answers they hold the same
             // address. The passed default is returned only when no lookup yields an address or a
             // lookup throws.
-            shortRoomEndPoint = ResolveEndPoint(defaultEndPoint1);
-            longRoomEndPoint = ResolveEndPoint(defaultEndPoint2);
+            shortRoomEndPoint = ResolveEndPoint(defaultShortRoomEndPoint);
+            longRoomEndPoint = ResolveEndPoint(defaultLongRoomEndPoint);
             // -1 means no count yet; OnCheckTimerElapsed reconnects while it is still -1.
             RoomPeopleCount = -1;
         }
@@ -451,8 +445,8 @@ namespace SelneDex.BiliBili {
                 // Polling yields no viewer count, so the count stays at -1 while this loop runs.
                 RoomPeopleCount = -1;
                 lastPollJson = FetchMessages();
-                DanmuInfo[] array = parse(lastPollJson);
-                if (array != null) {
+                DanmuInfo[] messages = parse(lastPollJson);
+                if (messages != null) {
                     // Packets are parsed on their own threads and log through AddNewLog, which
                     // takes the same lock.
                     lock (DanmuList) {
@@ -462,8 +456,7 @@ namespace SelneDex.BiliBili {
                         if (DanmuList.Count >= maxListSize) {
                             DanmuList.Clear();
                         }
-                        DanmuInfo[] array2 = array;
-                        foreach (DanmuInfo item in array2) {
+                        foreach (DanmuInfo item in messages) {
                             if (DanmuList.Find((DanmuInfo s) => s.datetime == item.datetime && s.logtext == item.logtext) == null) {
                                 DanmuList.Add(item);
                                 addDmLogHandler(item);
@@ -523,17 +516,17 @@ namespace SelneDex.BiliBili {
         public DanmuInfo[] parse(string psjson) {
             List<DanmuInfo> list = new List<DanmuInfo>();
             try {
-                JObject val = (JObject)JsonConvert.DeserializeObject(((JObject)JsonConvert.DeserializeObject(psjson))["data"].ToString());
-                foreach (JToken current in (IEnumerable<JToken>)val["room"]) {
-                    JObject val2 = (JObject)current;
+                JObject data = (JObject)JsonConvert.DeserializeObject(((JObject)JsonConvert.DeserializeObject(psjson))["data"].ToString());
+                foreach (JToken current in data["room"]) {
+                    JObject message = (JObject)current;
                     DanmuInfo di = new DanmuInfo {
-                        logtext = "弹幕：" + val2[(object)"text"].ToString(),
+                        logtext = "弹幕：" + message["text"].ToString(),
                         type = "danmu",
-                        bilibiliuid = val2[(object)"uid"].ToString(),
-                        nickname = "昵称：" + val2[(object)"nickname"].ToString(),
-                        datetime = val2[(object)"timeline"].ToString(),
-                        admin = int.Parse(val2[(object)"isadmin"].ToString()),
-                        vip = int.Parse(val2[(object)"vip"].ToString()),
+                        bilibiliuid = message["uid"].ToString(),
+                        nickname = "昵称：" + message["nickname"].ToString(),
+                        datetime = message["timeline"].ToString(),
+                        admin = int.Parse(message["isadmin"].ToString()),
+                        vip = int.Parse(message["vip"].ToString()),
                         roomid = RoomID
                     };
                     // Only messages stamped within the last 10 seconds are kept. Because PollLoop
@@ -663,26 +656,26 @@ namespace SelneDex.BiliBili {
             }
         }
 
-        private IPEndPoint ResolveEndPoint(IPEndPoint e, int o = 788) {
+        private IPEndPoint ResolveEndPoint(IPEndPoint fallback, int port = 788) {
             try {
                 IPHostEntry hostEntry = Dns.GetHostEntry("livecmt-2.bilibili.com");
                 IPHostEntry hostEntry2 = Dns.GetHostEntry("livecmt-1.bilibili.com");
                 if (hostEntry.AddressList.Length != 0) {
-                    return new IPEndPoint(hostEntry.AddressList[0], o);
+                    return new IPEndPoint(hostEntry.AddressList[0], port);
                 }
                 if (client.GetTimeout() > 10) {
-                    return new IPEndPoint(hostEntry2.AddressList[0], o);
+                    return new IPEndPoint(hostEntry2.AddressList[0], port);
                 }
                 if (hostEntry2.AddressList.Length != 0) {
-                    return new IPEndPoint(hostEntry2.AddressList[0], o);
+                    return new IPEndPoint(hostEntry2.AddressList[0], port);
                 }
-                return e;
+                return fallback;
             } catch (Exception) {
-                return e;
+                return fallback;
             }
         }
 
-        private void OnCheckTimerElapsed(object e, ElapsedEventArgs o) {
+        private void OnCheckTimerElapsed(object sender, ElapsedEventArgs e) {
             // A count still at -1 after the interval is taken as a failed join.
             if (RoomPeopleCount == -1) {
                 client.Reconnect();
@@ -699,13 +692,12 @@ namespace SelneDex.BiliBili {
         }
 
         public bool IamHere(string roomid) {
-            ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
-            string empty = string.Empty;
+            string uid = string.Empty;
             Random random = new Random();
             for (int i = 0; i < 15; i++) {
                 int num = random.Next();
                 char c = (char)(48 + (num % 10));
-                empty += c.ToString();
+                uid += c.ToString();
             }
             List<byte> list = joinHeader54.ToList();
             // The header and the uid form depend on the room id length. Ids outside 4 to 7
@@ -715,28 +707,28 @@ namespace SelneDex.BiliBili {
                     list = joinHeader53.ToList();
                     // Yields a 15-digit number from 100000000000000 up to, but not including,
                     // 300000000000000.
-                    empty = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
+                    uid = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
                     break;
                 case 5:
                     list = joinHeader54.ToList();
-                    empty = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
+                    uid = ((long)(1E+14 + 2E+14 * random.NextDouble())).ToString();
                     break;
                 case 6:
                     list = joinHeader48.ToList();
                     // Next's upper bound is exclusive, so this yields 17000000 to 17999998.
-                    empty = random.Next(17000000, 17999999).ToString();
+                    uid = random.Next(17000000, 17999999).ToString();
                     break;
                 case 7:
                     list = joinHeader49.ToList();
-                    empty = random.Next(17000000, 17999999).ToString();
+                    uid = random.Next(17000000, 17999999).ToString();
                     break;
                 default:
                     list = joinHeader54.ToList();
                     break;
             }
             // roomid goes in unquoted, so it must be all digits for the payload to be valid JSON.
-            string s = "{\"roomid\":" + roomid + ",\"uid\":" + empty + "}";
-            list.AddRange(aSCIIEncoding.GetBytes(s));
+            string s = "{\"roomid\":" + roomid + ",\"uid\":" + uid + "}";
+            list.AddRange(Encoding.ASCII.GetBytes(s));
             byte[] packet = list.ToArray();
             // The header's length field is set to the packet's own length, whatever the id's.
             packet[3] = (byte)packet.Length;
@@ -805,9 +797,9 @@ namespace SelneDex.BiliBili {
         }
 
         public void exqJson(object ex_data) {
-            byte[] array = (byte[])ex_data;
-            UpdatePeopleCount(array);
-            string input = ExtractJson(array);
+            byte[] data = (byte[])ex_data;
+            UpdatePeopleCount(data);
+            string input = ExtractJson(data);
             try {
                 // Each "}{" becomes "}}{{", and the split on "}{" then cuts between them, so every
                 // piece keeps both braces: {"a":1}{"b":2} becomes {"a":1}}{{"b":2} and splits into
@@ -815,8 +807,7 @@ namespace SelneDex.BiliBili {
                 Regex regex = new Regex("\\}\\{");
                 input = regex.Replace(input, "}}{{");
                 if (regex.Split(input).Length > 1) {
-                    string[] array2 = regex.Split(input);
-                    foreach (string text in array2) {
+                    foreach (string text in regex.Split(input)) {
                         if (text != null || text.Length > 6) {
                             ParseMessage(text);
                         }
@@ -834,40 +825,40 @@ namespace SelneDex.BiliBili {
                 // {"cmd" is handled. Text shorter than seven characters throws in Substring and is
                 // dropped by the catch.
                 if (text.Substring(1, 6) == "\"info\"") {
-                    JObject val = (JObject)JsonConvert.DeserializeObject(text);
-                    string text2 = val[(object)"info"][(object)1].ToString();
-                    string text3 = val[(object)"info"][(object)2][(object)0].ToString();
-                    string text4 = val[(object)"info"][(object)2][(object)1].ToString();
+                    JObject json = (JObject)JsonConvert.DeserializeObject(text);
+                    string message = json["info"][1].ToString();
+                    string uid = json["info"][2][0].ToString();
+                    string nickname = json["info"][2][1].ToString();
                     // info[2] holds uid, nickname and admin flag in that order; a flag of 1
                     // prefixes the nickname with a marker.
-                    int num = int.Parse(val[(object)"info"][(object)2][(object)2].ToString());
-                    if (num == 1) {
-                        text4 = "[管]" + text4;
+                    int admin = int.Parse(json["info"][2][2].ToString());
+                    if (admin == 1) {
+                        nickname = "[管]" + nickname;
                     }
                     AddNewLog(new DanmuInfo {
-                        logtext = text2,
+                        logtext = message,
                         type = "danmu",
-                        nickname = text4,
-                        admin = num,
-                        bilibiliuid = text3,
+                        nickname = nickname,
+                        admin = admin,
+                        bilibiliuid = uid,
                         roomid = RoomID
                     });
                 }
                 if (text.Substring(1, 5) == "\"cmd\"") {
-                    JObject val2 = (JObject)JsonConvert.DeserializeObject(text);
-                    JObject val3 = (JObject)JsonConvert.DeserializeObject(val2["data"].ToString());
-                    string text5 = string.Empty;
+                    JObject command = (JObject)JsonConvert.DeserializeObject(text);
+                    JObject data = (JObject)JsonConvert.DeserializeObject(command["data"].ToString());
+                    string giftText = string.Empty;
                     string bilibiliuid = string.Empty;
-                    string text6 = string.Empty;
-                    int num2 = 0;
+                    string uname = string.Empty;
+                    int admin = 0;
                     // Commands other than the two below are ignored. Gift and welcome entries
                     // carry an empty uid because bilibiliuid is never assigned here.
-                    switch (val2[(object)"cmd"].ToString()) {
+                    switch (command["cmd"].ToString()) {
                         case "SEND_GIFT":
-                            text6 = val3[(object)"uname"].ToString();
-                            text5 = "收到 " + text6 + " 赠送了" + val3[(object)"num"].ToString() + "个" + val3[(object)"giftName"].ToString() + "，谢谢！";
+                            uname = data["uname"].ToString();
+                            giftText = "收到 " + uname + " 赠送了" + data["num"].ToString() + "个" + data["giftName"].ToString() + "，谢谢！";
                             AddNewLog(new DanmuInfo {
-                                logtext = text5,
+                                logtext = giftText,
                                 type = "gift",
                                 nickname = "道具娘",
                                 admin = 0,
@@ -876,13 +867,13 @@ namespace SelneDex.BiliBili {
                             });
                             break;
                         case "WELCOME":
-                            text6 = val3[(object)"uname"].ToString();
-                            num2 = int.Parse(val3[(object)"isadmin"].ToString());
+                            uname = data["uname"].ToString();
+                            admin = int.Parse(data["isadmin"].ToString());
                             AddNewLog(new DanmuInfo {
-                                logtext = "欢迎老爷：" + text6 + "进入直播间！",
+                                logtext = "欢迎老爷：" + uname + "进入直播间！",
                                 type = "wellcom",
-                                nickname = text6,
-                                admin = num2,
+                                nickname = uname,
+                                admin = admin,
                                 member = 1,
                                 bilibiliuid = bilibiliuid,
                                 roomid = RoomID
@@ -895,11 +886,8 @@ namespace SelneDex.BiliBili {
         }
 
         private string ExtractJson(byte[] data) {
-            UTF8Encoding uTF8Encoding = new UTF8Encoding();
-            string text = "";
             List<byte> list = new List<byte>();
-            byte[] array = data;
-            foreach (byte b in array) {
+            foreach (byte b in data) {
                 // UTF-8 text has no zero bytes except NUL, so dropping zeros removes header
                 // padding without splitting multibyte characters. Nonzero header bytes are left
                 // for the regexes below.
@@ -907,7 +895,7 @@ namespace SelneDex.BiliBili {
                     list.Add(b);
                 }
             }
-            text = uTF8Encoding.GetString(list.ToArray());
+            string text = Encoding.UTF8.GetString(list.ToArray());
             // Removes whatever precedes the first '{'.
             Regex regex = new Regex("^([^\\{\\}]*)\\{");
             text = regex.Replace(text, "{");
