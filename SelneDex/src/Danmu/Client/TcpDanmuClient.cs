@@ -34,11 +34,9 @@ namespace Danmu.Client
 		{
 			try
 			{
-				bool flag = !this.tcpClient.Connected;
-				if (flag)
+				if (!this.tcpClient.Connected)
 				{
-					bool flag2 = writer != null;
-					if (flag2)
+					if (writer != null)
 					{
 						this.connectionInfo = writer;
 					}
@@ -55,8 +53,7 @@ namespace Danmu.Client
 						// cannot connect again; the old one is closed.
 						client.Close();
 						this.tcpClient = new TcpClient();
-						bool flag4 = timeout > 0;
-						if (flag4)
+						if (timeout > 0)
 						{
 							this.tcpClient.ReceiveTimeout = timeout;
 						}
@@ -108,15 +105,14 @@ namespace Danmu.Client
 				}
 				// Reconnects after any socket error when autoReconnect is set, including the
 				// errors already mapped to an ErrorMsg.
-				bool shouldReconnect = this.autoReconnect;
-				if (shouldReconnect)
+				if (this.autoReconnect)
 				{
 					this.ReconnectAfterDrop();
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				this.OnExceptionRaised(ex2);
+				this.OnExceptionRaised(ex);
 			}
 		}
 
@@ -124,12 +120,10 @@ namespace Danmu.Client
 		{
 			try
 			{
-				bool flag = this.stream.CanRead;
-				if (flag)
+				if (this.stream.CanRead)
 				{
 					int num = this.stream.EndRead(result);
-					bool flag2 = num > 0;
-					if (flag2)
+					if (num > 0)
 					{
 						// Only the num bytes read are passed on.
 						byte[] data = new byte[num];
@@ -153,8 +147,7 @@ namespace Danmu.Client
 				this.OnError(ErrorMsg.ClientDrop);
 				// A network-down error goes through the sleeping reconnect path; any other socket
 				// error reconnects only when autoReconnect is set.
-				bool flag5 = ex.SocketErrorCode == SocketError.NetworkDown;
-				if (flag5)
+				if (ex.SocketErrorCode == SocketError.NetworkDown)
 				{
 					this.ReconnectAfterDrop();
 				}
@@ -164,21 +157,19 @@ namespace Danmu.Client
 				}
 				this.OnExceptionRaised(ex);
 			}
-			catch (IOException ex2)
+			catch (IOException ex)
 			{
 				this.OnError(ErrorMsg.ClientDrop);
-				bool shouldReconnect = this.autoReconnect;
-				if (shouldReconnect)
+				if (this.autoReconnect)
 				{
 					this.ReconnectAfterDrop();
 				}
-				this.OnExceptionRaised(ex2);
+				this.OnExceptionRaised(ex);
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				this.OnExceptionRaised(ex3);
-				bool flag6 = this.tcpClient == null;
-				if (flag6)
+				this.OnExceptionRaised(ex);
+				if (this.tcpClient == null)
 				{
 					this.OnError(ErrorMsg.ClientNotExists);
 				}
@@ -189,8 +180,7 @@ namespace Danmu.Client
 		{
 			// When force is true, a reconnect also happens with autoReconnect off, but only if a
 			// stream was opened before.
-			bool flag = (force && this.stream != null) || this.autoReconnect;
-			if (flag)
+			if ((force && this.stream != null) || this.autoReconnect)
 			{
 				this.Reconnect();
 			}
@@ -200,14 +190,12 @@ namespace Danmu.Client
 		{
 			try
 			{
-				bool flag = stopReconnect;
-				if (flag)
+				if (stopReconnect)
 				{
 					this.autoReconnect = false;
 					this.reconnectPending = false;
 				}
-				bool flag2 = this.tcpClient != null && this.tcpClient.Connected;
-				if (flag2)
+				if (this.tcpClient != null && this.tcpClient.Connected)
 				{
 					this.stream.Close();
 					this.stream.Dispose();
@@ -215,8 +203,7 @@ namespace Danmu.Client
 					// Reconnect sets reconnectPending and then calls this, so the reconnect
 					// happens here. If the client is not connected, no reconnect takes place and
 					// the flag stays set.
-					bool pending = this.reconnectPending;
-					if (pending)
+					if (this.reconnectPending)
 					{
 						this.reconnectPending = false;
 						this.Connect(this.remoteAddress, this.port, this.autoReconnect, this.connectionInfo, -1);
@@ -233,16 +220,14 @@ namespace Danmu.Client
 		{
 			try
 			{
-				bool flag = this.tcpClient != null;
-				if (flag)
+				if (this.tcpClient != null)
 				{
 					this.reconnectPending = true;
 					this.Disconnect(false);
 					this.OnClosed();
 					// Each reconnect raises the stored timeout by one, e.g. from 0 to 1 to 2,
 					// starting from the 0 set in the constructor.
-					int num = this.GetTimeout() + 1;
-					this.SetTimeout(num);
+					this.SetTimeout(this.GetTimeout() + 1);
 				}
 			}
 			catch (Exception ex)
@@ -253,19 +238,16 @@ namespace Danmu.Client
 
 		private void ReconnectAfterDrop()
 		{
-			bool flag = this.tcpClient != null;
-			if (flag)
+			if (this.tcpClient != null)
 			{
-				bool connected = this.tcpClient.Connected;
-				if (connected)
+				if (this.tcpClient.Connected)
 				{
 					this.stream.Close();
 					this.stream.Dispose();
 					this.OnDisconnected();
 				}
 				this.OnClosed();
-				int num = this.GetTimeout() + 1;
-				this.SetTimeout(num);
+				this.SetTimeout(this.GetTimeout() + 1);
 				// This blocks the calling thread, often an I/O callback thread, for two seconds
 				// before trying again.
 				Thread.Sleep(2000);
