@@ -87,9 +87,9 @@ namespace DanmuClient
 		{
 			return timeout;
 		}
-		public void SetTimeout(int e)
+		public void SetTimeout(int timeout)
 		{
-			timeout = e;
+			this.timeout = timeout;
 		}
 		#endregion
 
@@ -119,7 +119,7 @@ namespace DanmuClient
 		/// </summary>
 		/// <param name="ip">网站给的连接ip</param>
 		/// <param name="port">网站给的连接端口</param>
-		public abstract void Connect(IPAddress ip, int port, bool Block, PeriodicStreamWriter roomInfo, int roomid = -1);
+		public abstract void Connect(IPAddress ip, int port, bool autoReconnect, PeriodicStreamWriter writer, int timeout = -1);
 				
 		/// <summary>
 		/// 关闭与弹幕服务器连接
@@ -146,7 +146,7 @@ namespace DanmuClient
 		public abstract void Send(string message);
 
         //获取节目信息
-        public abstract ClientBase CreateSession(int NpGindex);
+        public abstract ClientBase CreateSession(int timeout);
 		//开启保持连接
 		protected void StartHeartbeat()
 		{

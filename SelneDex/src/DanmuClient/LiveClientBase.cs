@@ -285,9 +285,9 @@ internal abstract class LiveClientBase
 		return retryCount;
 	}
 
-	public void SetRetryCount(int e)
+	public void SetRetryCount(int count)
 	{
-		retryCount = e;
+		retryCount = count;
 	}
 
 	public abstract LiveClientBase Create(int index);
@@ -352,7 +352,7 @@ internal abstract class LiveClientBase
 	/// Runs on a thread-pool thread, not the caller's, because the timer has no
 	/// SynchronizingObject. Reconnect can therefore run alongside other socket work.
 	/// </summary>
-	private void OnHeartbeatElapsed(object e, global::System.Timers.ElapsedEventArgs o)
+	private void OnHeartbeatElapsed(object sender, global::System.Timers.ElapsedEventArgs e)
 	{
 		if (reconnectEnabled)
 		{

@@ -27,7 +27,7 @@ namespace DanmuConnection
             // values.
             receiveTimeout = -1;
             tcpClient = new TcpClient();
-            X2QFclJxI(0);
+            SetRetryCount(0);
         }
 
         public override void Connect(IPAddress address, int port, bool reconnect, ClientProvider provider, int timeout = -1)
@@ -104,9 +104,9 @@ namespace DanmuConnection
                 if (reconnectEnabled)
                     RestartConnection();
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                RaiseException(e2);
+                RaiseException(ex);
             }
         }
 
@@ -218,8 +218,7 @@ namespace DanmuConnection
                     RaiseTimeout();
 
                     // The retry count grows by one per attempt; after 2 retries, 3 is passed on.
-                    var retries = (RetryCount()) + 1;
-                    X2QFclJxI(retries);
+                    SetRetryCount(RetryCount() + 1);
                 }
             }
             catch (Exception ex)
@@ -239,8 +238,7 @@ namespace DanmuConnection
                     RaiseClosed();
                 }
                 RaiseTimeout();
-                var retries = (RetryCount()) + 1;
-                X2QFclJxI(retries);
+                SetRetryCount(RetryCount() + 1);
                 // This blocks the calling thread for two seconds before redialing. When called
                 // from OnRead or OnConnected, that thread is an I/O callback thread.
                 System.Threading.Thread.Sleep(2000);
@@ -283,14 +281,14 @@ namespace DanmuConnection
                 stream.EndWrite(result);
                 stream.Flush();
             }
-            catch (Exception o)
+            catch (Exception ex)
             {
                 TryReconnect();
-                RaiseException(o);
+                RaiseException(ex);
             }
         }
 
-        public override LiveClientBase ERR9qfJKu2(int timeout)
+        public override LiveClientBase Create(int timeout)
         {
             receiveTimeout = timeout;
             // Returns the same instance so calls can be chained.

@@ -107,7 +107,7 @@ namespace Danmu.Offline
 
 		public event MyDeExceptionlegate Add_Exception_Log;
 
-		public void AddNewLog(string content, string userId = "system", string userName = "系统消息", string userLevel = "未记录", int fansLevel = 0, int giftCount = 0, int giftValue = 0, string extra = "null")
+		public void AddNewLog(string logtext, string uid = "system", string nickname = "系统消息", string datetime = "未记录", int admin = 0, int member = 0, int vip = 0, string bilibiliuid = "null")
 		{
 			throw new NotImplementedException();
 		}
@@ -125,7 +125,7 @@ namespace Danmu.Offline
 		/// <summary>
 		/// Connects to the fixed host and port; the exception below always follows.
 		/// </summary>
-		public void Start(string code)
+		public void Start(string RoomName)
 		{
 			this.tcpClient = new TcpClient();
 			this.tcpClient.Connect(this.host, this.port);

@@ -18,19 +18,17 @@ namespace SelneDex.Util
         {
             var bytes = Encoding.UTF8.GetBytes(text);
             StringBuilder stringBuilder = new StringBuilder();
-            var array = bytes;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
-                byte num = array[i];
-                byte num2 = num;
+                byte num = bytes[i];
                 // Each UTF-8 byte becomes three letters for its hundreds, tens and units digits,
                 // with A for 0 through J for 9. Byte 65 gives "AGF", so the output is always three
                 // times the byte count.
-                char value = digitTable[(int)((byte)((int)num2 / 100 % 10))];
+                char value = digitTable[num / 100 % 10];
                 stringBuilder.Append(value);
-                value = digitTable[(int)((byte)((int)num2 / 10 % 10))];
+                value = digitTable[num / 10 % 10];
                 stringBuilder.Append(value);
-                value = digitTable[(int)((byte)((int)num2 % 10))];
+                value = digitTable[num % 10];
                 stringBuilder.Append(value);
             }
             return stringBuilder.ToString();
