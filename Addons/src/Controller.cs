@@ -212,7 +212,7 @@ namespace Addons
                         _addon.description = addonDescription.Description;//获取信息完成
 
                         Type type = _addon.addon.GetType(_addon._namespace + ".plugin");//获取入口类型
-                        if (type != (System.Type)null)
+                        if (type != null)
                         {
                             _addon._type = type;
                             // Passing true allows a non-public parameterless constructor.
@@ -438,19 +438,19 @@ namespace Addons
         /// Makes sure the Addons folder exists and recreates the temporary folder empty, so files
         /// left from an earlier install do not mix in.
         /// </summary>
-        void Copy7zDirectory(string SoureFile, string TargetFile)
+        void PrepareInstallFolders(string addonsFolder, string tempFolder)
         {
             try
             {
-                if (!Directory.Exists(SoureFile))
+                if (!Directory.Exists(addonsFolder))
                 {
-                    Directory.CreateDirectory(SoureFile);//插件文件夹
+                    Directory.CreateDirectory(addonsFolder);//插件文件夹
                 }
-                if (System.IO.Directory.Exists(TargetFile))
+                if (System.IO.Directory.Exists(tempFolder))
                 {
-                    System.IO.Directory.Delete(TargetFile, true);
+                    System.IO.Directory.Delete(tempFolder, true);
                 }
-                System.IO.Directory.CreateDirectory(TargetFile);//临时解压文件夹
+                System.IO.Directory.CreateDirectory(tempFolder);//临时解压文件夹
             }
             catch (Exception e)
             {
@@ -465,7 +465,7 @@ namespace Addons
             string target = AppDomain.CurrentDomain.BaseDirectory + "Addons\\";
             // The temporary folder is "atmp", a sibling of Addons under the base directory.
             string source = AppDomain.CurrentDomain.BaseDirectory + "atmp\\";
-            Copy7zDirectory(target, source);
+            PrepareInstallFolders(target, source);
 
             // The package is unpacked into source and then placed into target. New add-ons take
             // effect only after a restart, because InitDll runs once.
