@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The chat library's jobs on the site's stand-in, through DanmuClient2 as the Host joins it.</summary>
-    public class RoomJobsTests
+    /// <summary>The chat library on the site's stand-in, through DanmuClient2 as the Host joins it.</summary>
+    public class RoomTests
     {
         [Fact]
         public void JoinByShortIdThenChatGiftAndWelcomeArrive()
